@@ -1,0 +1,265 @@
+using System.Net;
+using System.Net.Http;
+using System.Text;
+using System.Text.Json.Nodes;
+
+namespace ClashClient.Plugins;
+
+/// <summary>一条 HTTP 请求。</summary>
+public sealed class PluginHttpRequest
+{
+    /// <summary>Url.</summary>
+    public string Url { get; init; } = "";
+
+    /// <summary>GET / POST / PUT / DELETE…</summary>
+    public string Method { get; init; } = "GET";
+
+    /// <summary>请求头。</summary>
+    public IReadOnlyDictionary<string, string> Headers { get; init; } = new Dictionary<string, string>();
+
+    /// <summary>请求体。</summary>
+    public string Body { get; init; } = "";
+}
+
+/// <summary>一条 HTTP 响应。</summary>
+public sealed class PluginHttpResponse
+{
+    /// <summary>Status.</summary>
+    public int Status { get; init; }
+
+    /// <summary>Body.</summary>
+    public string Body { get; init; } = "";
+
+    /// <summary>响应体超过上限被截了。</summary>
+    public bool Truncated { get; init; }
+}
+
+/// <summary>插件经宿主发出的 HTTP 请求。</summary>
+/// <remarks>
+/// 拒绝访问内网与本机地址，不跟随重定向，不带 Cookie，并把返回给插件的响应体截到上限以内。
+/// </remarks>
+public sealed class PluginBroker : IPluginBroker
+{
+    /// <summary>响应体上限 1 MiB。</summary>
+    public const int MaxResponseBytes = 1024 * 1024;
+
+    /// <summary>总超时。</summary>
+    public static readonly TimeSpan Timeout = TimeSpan.FromSeconds(15);
+
+    private static readonly HashSet<string> AllowedHeaders = new(StringComparer.OrdinalIgnoreCase)
+    {
+        "Content-Type", "Accept"
+    };
+
+    private static readonly HttpClient Client = new(new HttpClientHandler
+    {
+        AllowAutoRedirect = false,
+        UseCookies = false
+    }) { Timeout = Timeout };
+
+    private readonly Func<PluginHostSnapshot> _snapshot;
+    private readonly Action<string>? _log;
+
+    public PluginBroker(Func<PluginHostSnapshot> snapshot, Action<string>? log = null)
+    {
+        _snapshot = snapshot;
+        _log = log;
+    }
+
+    /// <summary>读一份宿主信息。</summary>
+    public PluginHostSnapshot Snapshot() => _snapshot();
+
+    /// <summary>发一条 HTTP 请求。</summary>
+    public async Task<PluginHttpResponse> HttpAsync(PluginHttpRequest request, CancellationToken cancellationToken)
+    {
+        var checkError = await CheckUrlAsync(request.Url, cancellationToken).ConfigureAwait(false);
+        if (checkError != null)
+        {
+            throw new PluginException(checkError);
+        }
+
+        using var message = new HttpRequestMessage(new HttpMethod(request.Method), request.Url);
+        foreach (var header in request.Headers)
+        {
+            if (AllowedHeaders.Contains(header.Key))
+            {
+                message.Headers.TryAddWithoutValidation(header.Key, header.Value);
+            }
+        }
+
+        using var response = await Client.SendAsync(message, HttpCompletionOption.ResponseHeadersRead, cancellationToken)
+            .ConfigureAwait(false);
+        var bytes = await response.Content.ReadAsByteArrayAsync(cancellationToken).ConfigureAwait(false);
+        var truncated = bytes.Length > MaxResponseBytes;
+        return new PluginHttpResponse
+        {
+            Status = (int)response.StatusCode,
+            Body = Encoding.UTF8.GetString(truncated ? bytes.AsSpan(0, MaxResponseBytes) : bytes),
+            Truncated = truncated
+        };
+    }
+
+    /// <summary>把插件发来的一条 <c>host.*</c> 请求分派到实际能力上。</summary>
+    public async Task<JsonNode> HandleAsync(string method, JsonObject? parameters, CancellationToken cancellationToken)
+    {
+        switch ((method ?? string.Empty).Trim().ToLowerInvariant())
+        {
+            case "snapshot":
+                return PluginRegistry.BuildHostSnapshotObject(Snapshot());
+            case "http":
+                return await HandleHttpAsync(parameters, cancellationToken).ConfigureAwait(false);
+            default:
+                throw new PluginException("宿主不支持这个服务：" + method);
+        }
+    }
+
+    private async Task<JsonNode> HandleHttpAsync(JsonObject? parameters, CancellationToken cancellationToken)
+    {
+        var url = parameters?["url"]?.GetValue<string>() ?? string.Empty;
+        var httpMethod = (parameters?["method"]?.GetValue<string>() ?? "GET").Trim().ToUpperInvariant();
+        var body = parameters?["body"]?.GetValue<string>() ?? string.Empty;
+
+        var checkError = await CheckUrlAsync(url, cancellationToken).ConfigureAwait(false);
+        if (checkError != null)
+        {
+            throw new PluginException(checkError);
+        }
+
+        using var request = new HttpRequestMessage(new HttpMethod(httpMethod), url);
+        if (parameters?["headers"] is JsonObject headers)
+        {
+            foreach (var header in headers)
+            {
+                if (AllowedHeaders.Contains(header.Key) && header.Value != null)
+                {
+                    request.Headers.TryAddWithoutValidation(header.Key, header.Value.GetValue<string>());
+                }
+            }
+        }
+
+        if (body.Length > 0 && httpMethod is ("POST" or "PUT" or "PATCH"))
+        {
+            request.Content = new StringContent(body, Encoding.UTF8, "text/plain");
+        }
+
+        using var response = await Client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, cancellationToken)
+            .ConfigureAwait(false);
+        var bytes = await response.Content.ReadAsByteArrayAsync(cancellationToken).ConfigureAwait(false);
+        var truncated = bytes.Length > MaxResponseBytes;
+        var slice = truncated ? bytes.AsSpan(0, MaxResponseBytes).ToArray() : bytes;
+        return new JsonObject
+        {
+            ["status"] = (int)response.StatusCode,
+            ["body"] = Encoding.UTF8.GetString(slice),
+            ["truncated"] = truncated
+        };
+    }
+
+    /// <summary>校验一个 URL 能不能发。</summary>
+    private async Task<string?> CheckUrlAsync(string url, CancellationToken cancellationToken)
+    {
+        if (!Uri.TryCreate(url, UriKind.Absolute, out var uri))
+        {
+            return "地址不是合法的绝对 URL";
+        }
+
+        if (uri.Scheme != Uri.UriSchemeHttp && uri.Scheme != Uri.UriSchemeHttps)
+        {
+            return "只允许 http 与 https";
+        }
+
+        IPAddress[] addresses;
+        try
+        {
+            addresses = await Dns.GetHostAddressesAsync(uri.DnsSafeHost, cancellationToken).ConfigureAwait(false);
+        }
+        catch (Exception)
+        {
+            return "域名解析失败";
+        }
+
+        if (addresses.Length == 0)
+        {
+            return "域名解析结果为空";
+        }
+
+        foreach (var address in addresses)
+        {
+            if (IsBlocked(address))
+            {
+                _log?.Invoke("插件请求被拒绝（内网地址）：" + uri.Host);
+                return "不允许访问内网或本机地址";
+            }
+        }
+
+        return null;
+    }
+
+    /// <summary>判断一个地址是不是内网。</summary>
+    public static bool IsBlocked(IPAddress address)
+    {
+        if (address.IsIPv4MappedToIPv6)
+        {
+            address = address.MapToIPv4();
+        }
+
+        if (IPAddress.IsLoopback(address))
+        {
+            return true;
+        }
+
+        if (address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork)
+        {
+            var b = address.GetAddressBytes();
+            if (b[0] == 10)
+            {
+                return true; // 10.0.0.0/8
+            }
+
+            if (b[0] == 172 && b[1] is >= 16 and <= 31)
+            {
+                return true; // 172.16.0.0/12
+            }
+
+            if (b[0] == 192 && b[1] == 168)
+            {
+                return true; // 192.168.0.0/16
+            }
+
+            if (b[0] == 169 && b[1] == 254)
+            {
+                return true; // 169.254.0.0/16 链路本地
+            }
+
+            if (b[0] == 0)
+            {
+                return true; // 0.0.0.0/8
+            }
+
+            if (b[0] == 100 && b[1] is >= 64 and <= 127)
+            {
+                return true; // 100.64.0.0/10 运营商级 NAT
+            }
+
+            if (b[0] >= 224)
+            {
+                return true; // 224.0.0.0/4 组播和 240.0.0.0/4
+            }
+
+            return false;
+        }
+
+        if (address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetworkV6)
+        {
+            // .NET 的属性判断是 RFC 的「站点局部」，不含 ULA，这里单补一个前缀。
+            if (address.IsIPv6LinkLocal || address.IsIPv6SiteLocal || address.IsIPv6Multicast)
+            {
+                return true;
+            }
+
+            return (address.GetAddressBytes()[0] & 0xFE) == 0xFC; // fc00::/7 ULA
+        }
+
+        return true;
+    }
+}
