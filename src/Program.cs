@@ -34,6 +34,18 @@ public partial class App : Application
     protected override void OnStartup(StartupEventArgs e)
     {
         var args = e.Args;
+        // 同一个 exe 兼任提权的 TUN 宿主和它的自检：先于一切窗口和日志开关处理。
+        // 直接带退出码结束进程——走 Shutdown 的话 StartupUri 仍会建出主窗口（清孤儿内核、关系统代理）。
+        if (args.Contains("--tun-host"))
+        {
+            Environment.Exit(TunHost.Run(args));
+        }
+
+        if (args.Contains("--tun-selftest"))
+        {
+            Environment.Exit(TunSelftest.Run());
+        }
+
         // Either flag turns on disk logging, so passing only --autotest also writes the log.
         var diag = args.Contains("--diag") || args.Contains("--autotest");
         if (diag)

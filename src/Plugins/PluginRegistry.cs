@@ -172,7 +172,7 @@ public sealed class PluginRegistry
         return list;
     }
 
-    public async Task<string?> SelectNodeAsync(IReadOnlyList<NodeEntry> nodes, CancellationToken cancellationToken)
+    public async Task<string?> SelectNodeAsync(IReadOnlyList<NodeEntry> nodes, CancellationToken cancellationToken = default)
     {
         if (_host is not null)
         {
@@ -224,7 +224,7 @@ public sealed class PluginRegistry
         return new JsonObject { ["nodes"] = array };
     }
 
-    public async Task<IReadOnlyList<string>> GetExternalRulesAsync(string existingRules, CancellationToken cancellationToken)
+    public async Task<IReadOnlyList<string>> GetExternalRulesAsync(string existingRules, CancellationToken cancellationToken = default)
     {
         if (_host is null)
         {
@@ -321,7 +321,7 @@ public sealed class PluginRegistry
         return list;
     }
 
-    public async Task<IReadOnlyList<NodeEntry>> GetExternalNodesAsync(CancellationToken cancellationToken)
+    public async Task<IReadOnlyList<NodeEntry>> GetExternalNodesAsync(CancellationToken cancellationToken = default)
     {
         if (_host is null)
         {
@@ -378,7 +378,7 @@ public sealed class PluginRegistry
         return list;
     }
 
-    public async Task<string> TransformConfigAsync(string yaml, CancellationToken cancellationToken)
+    public async Task<string> TransformConfigAsync(string yaml, CancellationToken cancellationToken = default)
     {
         if (_host is not null)
         {
@@ -437,7 +437,7 @@ public sealed class PluginRegistry
         }
     }
 
-    public async Task NotifyAsync(string title, string body, CancellationToken cancellationToken)
+    public async Task NotifyAsync(string title, string body, CancellationToken cancellationToken = default)
     {
         if (_host is not null)
         {
@@ -634,7 +634,7 @@ public sealed class PluginRegistry
     /// 把一个钩子事件广播出去：内置钩子先跑，之后外部插件各调一次
     /// 一个插件超时或报错只记一条日志，不往上抛，互不牵连
     /// </summary>
-    public async Task RunHookAsync(PluginHookEvent hook, CancellationToken cancellationToken)
+    public async Task RunHookAsync(PluginHookEvent hook, CancellationToken cancellationToken = default)
     {
         var eventName = PluginHookNames.ToWire(hook);
         // One snapshot is taken per event and shared by built-in and external hooks, so every

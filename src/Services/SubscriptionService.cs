@@ -85,7 +85,7 @@ public sealed class SubscriptionService
                 return Array.Empty<SubscriptionNode>();
             }
             // A JSON literal null deserializes to null and is turned into an empty list.
-            return JsonSerializer.Deserialize<List<SubscriptionNode>>(json) ?? Array.Empty<SubscriptionNode>();
+            return JsonSerializer.Deserialize<List<SubscriptionNode>>(json) ?? new List<SubscriptionNode>();
         }
         catch
         {
