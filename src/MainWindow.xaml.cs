@@ -136,6 +136,9 @@ public partial class MainWindow : Window
             _subscriptionStore = new SubscriptionStore(_dataDirectory);
             _subscriptionService = new SubscriptionService(
                 Path.Combine(_dataDirectory, "subscriptions.cache"));
+            // 本站订阅：仓库里没有就补一条，设置里的订阅计数把它算在内。
+            if (!_subscriptionStore.List().Any(e => e.IsPanel) && LoadServerUrl().Length > 0)
+                _subscriptionStore.Add("本站订阅", SubscriptionKind.Panel, LoadServerUrl());
         }
         catch (Exception ex) { App.Log("订阅模块初始化失败：" + ex.Message); }
 
@@ -1518,7 +1521,7 @@ public partial class MainWindow : Window
                     && string.Equals(entry.Url, item.Url, StringComparison.OrdinalIgnoreCase)))
                     continue;
                 // Entries added this way are enabled from the start.
-                _subscriptionStore.Add(item.Name, SubscriptionKind.Clash, item.Url, true).ProvidedBy = item.PluginId;
+                _subscriptionStore.Add(new SubscriptionEntry { Name = item.Name, Kind = SubscriptionEntry.KindName(SubscriptionKind.Clash), Url = item.Url, Enabled = true, ProvidedBy = item.PluginId });
                 imported++;
             }
             if (imported > 0)

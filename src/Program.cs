@@ -146,4 +146,16 @@ public partial class App : Application
             });
         }
     }
+
+    protected override void OnExit(ExitEventArgs e)
+    {
+        // 明文运行配置无论从哪条路退出都要清掉（主窗口的关闭处理是 async void，未必跑到清理那一步）。
+        try
+        {
+            var data = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ClashClient");
+            new ConfigEngine(Path.Combine(data, "runtime"), Path.Combine(data, "kernel")).PurgeRuntimeDirectory();
+        }
+        catch (Exception ex) { Log("退出时清理运行目录失败：" + ex.Message); }
+        base.OnExit(e);
+    }
 }

@@ -77,3 +77,49 @@ public sealed class BuiltInNotifier(Action<string, string> notify) : IPlugin
     /// </summary>
     public void Notify(string title, string body) => notify(title, body);
 }
+
+/// <summary>内核测速（并发探测各节点时延）。</summary>
+public sealed class BuiltInSpeedTester(
+    Func<IReadOnlyList<string>, IProgress<SpeedTestResult>, CancellationToken, Task<IReadOnlyList<SpeedTestResult>>> measure) : ISpeedTester
+{
+    public PluginMetadata Metadata { get; } = new()
+    {
+        Id = "builtin.kernel-speedtest",
+        Name = "内核测速",
+        Version = "1.0.0",
+        Description = "经内核逐个探测节点时延",
+        Capabilities = [PluginCapability.SpeedTester],
+    };
+
+    public Task InitializeAsync(IPluginContext context, CancellationToken cancellationToken) => Task.CompletedTask;
+    public Task ShutdownAsync(CancellationToken cancellationToken) => Task.CompletedTask;
+
+    public Task<IReadOnlyList<SpeedTestResult>> TestAsync(IReadOnlyList<string> nodeNames, CancellationToken cancellationToken)
+        => TestAsync(nodeNames, null, cancellationToken);
+
+    /// <summary>
+    /// Progress overload: each result is reported as it arrives. A null progress is passed on as
+    /// is; the measuring delegate only reports through <c>progress?.Report</c>.
+    /// </summary>
+    public Task<IReadOnlyList<SpeedTestResult>> TestAsync(IReadOnlyList<string> nodeNames, IProgress<SpeedTestResult>? progress, CancellationToken cancellationToken)
+        => measure(nodeNames, progress!, cancellationToken);
+}
+
+/// <summary>按测得的时延和测速排名自动选节点。</summary>
+public sealed class BuiltInNodeSelector(Func<IReadOnlyList<NodeEntry>, CancellationToken, Task<string?>> select) : INodeSelector
+{
+    public PluginMetadata Metadata { get; } = new()
+    {
+        Id = "builtin.auto-select",
+        Name = "自动选节点",
+        Version = "1.0.0",
+        Description = "按时延和测速排名挑一个节点",
+        Capabilities = [PluginCapability.NodeSelector],
+    };
+
+    public Task InitializeAsync(IPluginContext context, CancellationToken cancellationToken) => Task.CompletedTask;
+    public Task ShutdownAsync(CancellationToken cancellationToken) => Task.CompletedTask;
+
+    /// <summary>Null from the delegate means "no choice" and is handed back as is.</summary>
+    public Task<string?> SelectAsync(IReadOnlyList<NodeEntry> nodes, CancellationToken cancellationToken) => select(nodes, cancellationToken);
+}

@@ -103,7 +103,7 @@ public sealed class RealKernelRunner : IKernelRunner
     }
 
     /// <summary>先找客户端目录里随附的内核，再找数据目录 bin 下释放的内核。</summary>
-    private static string FindKernelBinary(string clientDirectory, string dataDirectory)
+    internal static string FindKernelBinary(string clientDirectory, string dataDirectory)
     {
         string[] candidates =
         [

@@ -96,6 +96,7 @@ public sealed class SubscriptionEntry
             LastError = LastError,
             NodeCount = NodeCount,
             LastUpdatedAt = LastUpdatedAt,
+            ProvidedBy = ProvidedBy,
         };
     }
 }

@@ -431,7 +431,7 @@ public sealed class SubscriptionStore
     /// <param name="error">为 null 时视为没有错误。</param>
     /// <param name="fetchedAt">抓取时间;为空时取当前本地时间。</param>
     /// <returns><paramref name="id"/> 命中一条订阅时为 <c>true</c>,否则为 <c>false</c>。</returns>
-    public bool ReportFetch(string id, int nodeCount, string error = null, System.DateTimeOffset? fetchedAt = null)
+    public bool ReportFetch(string id, int nodeCount, string? error = null, System.DateTimeOffset? fetchedAt = null)
     {
         lock (_gate)
         {
