@@ -129,6 +129,7 @@ public sealed class PanelClient : IDisposable
         }
         catch (JsonException)
         {
+            // 不是 JSON（如网关的错误页）：只报状态码。
         }
         int Number(string name) => error?[name] is JsonValue v && v.TryGetValue<int>(out var n) ? n : 0;
         var message = error?["message"]?.GetValue<string>();

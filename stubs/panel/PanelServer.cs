@@ -4,6 +4,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 
@@ -11,6 +12,7 @@ namespace PanelStub;
 
 public sealed class PanelServer : IDisposable
 {
+    private static readonly JsonSerializerOptions Output = new() { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
     private readonly HttpListener _listener;
     private readonly PanelData _data = new();
     private readonly TextWriter _output;
@@ -103,7 +105,7 @@ public sealed class PanelServer : IDisposable
             status = 400;
             reply = Error("bad_request", "请求格式不对：" + e.Message);
         }
-        var bytes = Encoding.UTF8.GetBytes(reply?.ToJsonString() ?? "{}");
+        var bytes = Encoding.UTF8.GetBytes(reply?.ToJsonString(Output) ?? "{}");
         response.StatusCode = status;
         response.ContentType = "application/json; charset=utf-8";
         response.OutputStream.Write(bytes);
@@ -189,11 +191,13 @@ public sealed class PanelServer : IDisposable
     private JsonObject SendCode(string email, DateTimeOffset now)
     {
         var settings = _data.Meta["email_code"] as JsonObject;
-        var resend = settings?["resendSeconds"]?.GetValue<int>() ?? 60;
+        if (settings?["enabled"]?.GetValue<bool>() != true)
+            throw new PanelError(403, Error("email_code_disabled", "本站没有开启邮箱验证码"));
+        var resend = settings["resendSeconds"]?.GetValue<int>() ?? 60;
         // 没注册的邮箱也回一样的话，只是不发码。
         if (_data.Accounts.ContainsKey(email))
         {
-            var length = settings?["codeLength"]?.GetValue<int>() ?? 6;
+            var length = settings["codeLength"]?.GetValue<int>() ?? 6;
             var code = string.Concat(Enumerable.Range(0, length).Select(_ => (char)('0' + RandomNumberGenerator.GetInt32(10))));
             _data.Codes[email] = (code, now.AddMinutes(10));
             _output.WriteLine($"email-code {email} {code}");
@@ -263,7 +267,9 @@ public sealed class PanelServer : IDisposable
         if (_data.ConfigYaml.Length == 0) throw new PanelError(503, Error("no_config", "面板还没有配置节点"));
 
         // 在线名额：已在线的设备直接放行；满了就排队，告诉它排第几、等多久再来。
-        if (!_data.IsOnline(device, now) && _data.OnlineLimit > 0
+        // 不带模式的请求只为刷新节点清单（客户端不启动内核），不占名额。
+        var listOnly = Text(body, "mode").Length == 0;
+        if (!listOnly && !_data.IsOnline(device, now) && _data.OnlineLimit > 0
             && _data.Devices.Values.Count(d => _data.IsOnline(d, now)) >= _data.OnlineLimit)
         {
             if (!_data.Queue.Contains(device.Id)) _data.Queue.Add(device.Id);
@@ -273,11 +279,14 @@ public sealed class PanelServer : IDisposable
             error["retryAfter"] = _data.QueueRetrySeconds;
             throw new PanelError(503, error);
         }
-        _data.Queue.Remove(device.Id);
-        device.Online = true;
-        device.LastSeen = now;
-        device.PlanId = plan.Id;
-        device.LastProxied = 0;
+        if (!listOnly)
+        {
+            _data.Queue.Remove(device.Id);
+            device.Online = true;
+            device.LastSeen = now;
+            device.PlanId = plan.Id;
+            device.LastProxied = 0;
+        }
 
         var (yaml, names, node, mode) = ConfigBuilder.Apply(_data.ConfigYaml, plan, Text(body, "node"), Text(body, "mode"));
         var envelope = ConfigBuilder.Encrypt(device.PublicKey, yaml, $"clash-config:{device.Id}:{Text(body, "nonce")}");
