@@ -668,6 +668,8 @@ public partial class MainWindow : Window
         try
         {
             await LoginCoreAsync(email, password);
+            // LoginCoreAsync 经 RunBusyAsync 自己报错、不抛出：没拿到令牌就是失败。
+            if (_panel?.IsAuthenticated != true) throw new InvalidOperationException("登录没有成功");
             return true;
         }
         catch (Exception ex)
@@ -1535,6 +1537,17 @@ public partial class MainWindow : Window
 
     private void OpenPluginsWindow(Window owner)
     {
+        // 「停用外部插件」只能在插件窗口里关掉，停用后宿主不建、窗口打不开：在这里给出重新启用的路。
+        if (_pluginHost == null && _settings.ExternalPluginsDisabled)
+        {
+            if (MessageBox.Show(owner, "外部插件已停用。要重新启用吗？（重启客户端后生效）", "插件",
+                    MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
+            {
+                _settings.ExternalPluginsDisabled = false;
+                SaveSettings();
+            }
+            return;
+        }
         if (_pluginHost == null || _pluginInstaller == null)
         {
             ShowNotice("插件功能不可用，请查看日志。");
@@ -1852,7 +1865,7 @@ public partial class MainWindow : Window
             meta.LatestVersion,
             meta.MinClient,
             meta.ForceUpdate,
-            meta.DownloadUrl,
+            _downloadUrl,
             meta.ReleaseNotes);
         App.Log($"版本检测: 本机={BuildInfo.Version} 最新={decision.LatestVersion} " +
                 $"可更新={decision.UpdateAvailable} 必须更新={decision.MustUpdate}");

@@ -407,9 +407,10 @@ public sealed class PluginsWindow : Window
             return;
         await RunAsync("正在卸载…", "卸载失败", async () =>
         {
-            _installer.Uninstall(id);
-            _state.Forget(id);
-            await RescanAsync();
+            // Windows 上运行中的插件程序所在目录删不掉：先停掉插件进程，删完（成败都）重新扫描再拉起。
+            await _host.DisposeAsync();
+            try { _installer.Uninstall(id); _state.Forget(id); }
+            finally { await RescanAsync(); }
             App.Log("插件已卸载：" + id);
             return $"已卸载「{name}」。";
         });
@@ -478,7 +479,10 @@ public sealed class PluginsWindow : Window
         var verb = isUpdate ? "更新" : "安装";
         await RunAsync($"正在{verb}「{name}」…", verb + "失败", async () =>
         {
-            await _installer.InstallAsync(entry, new PluginFetcher(_proxy, App.Log));
+            // 更新要替换目录：同卸载，先停插件进程，换完（成败都）重新扫描。
+            if (isUpdate) await _host.DisposeAsync();
+            try { await _installer.InstallAsync(entry, new PluginFetcher(_proxy, App.Log)); }
+            catch when (isUpdate) { await RescanAsync(); throw; }
             _proxy.Save(_dataDirectory, App.Log);
             await RescanAsync();
             App.Log($"插件已{verb}：{entry.Id} {entry.Version}");

@@ -51,7 +51,7 @@ public partial class App : Application
         if (diag)
         {
             // 命令行开关优先：本次运行无论面板授权与否都落盘。
-            DiagnosticLog.Current.SetAuthorized(true, "命令行诊断开关（--diag / --autotest）");
+            DiagnosticLog.Current.Pin("命令行诊断开关（--diag / --autotest）");
         }
 
         Log("=== OnStartup ===");

@@ -15,6 +15,8 @@ public sealed class DiagnosticLog
     private readonly object _gate = new();
     private readonly StringBuilder _memory = new();
     private bool _enabled;
+    // 命令行诊断开关打开后本次运行一直落盘，SetAuthorized 不再改它。
+    private bool _pinned;
 
     public static DiagnosticLog Current { get; } = new(System.IO.Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ClashClient", "logs"));
@@ -50,13 +52,23 @@ public sealed class DiagnosticLog
     {
         lock (_gate)
         {
-            if (_enabled == authorized) return;
+            if (_enabled == authorized || _pinned) return;
             var note = (authorized ? "日志落盘已授权：" : "日志落盘已停止：") + reason;
             // 停止前的最后一行仍进文件；授权时先把内存里积下的内容补写进文件。
             if (!authorized) Write("log", note);
             _enabled = authorized;
             if (authorized && _memory.Length > 0 && TryAppend(_memory.ToString())) _memory.Clear();
             if (authorized) Write("log", note);
+        }
+    }
+
+    /// <summary>命令行诊断开关（--diag / --autotest）：授权落盘，且本次运行不再被面板授权、登录失效或退出登录停掉。</summary>
+    public void Pin(string reason)
+    {
+        lock (_gate)
+        {
+            SetAuthorized(true, reason);
+            _pinned = true;
         }
     }
 

@@ -70,10 +70,12 @@ public sealed class PanelClient : IDisposable
         {
             await SendRawAsync(HttpMethod.Post, "auth/logout", new { }, default);
         }
-        finally
+        catch (Exception ex) when (ex is PanelException or HttpRequestException or TaskCanceledException)
         {
-            _token = null;
+            // 调用方（退出登录）不接异常：面板不应答或不认令牌，本机照样退出。
+            DiagnosticLog.Current.Write("panel", "退出登录时面板没有应答：" + ex.Message);
         }
+        _token = null;
     }
 
     public Task<AccountInfo> GetAccountAsync() => SendAsync<AccountInfo>(HttpMethod.Get, "account", null);

@@ -47,7 +47,8 @@ public static class ConfigBuilder
         if (changed)
         {
             var writer = new StringWriter();
-            stream.Save(writer, assignAnchors: false);
+            // 序列缩进写（"  - "），和客户端合并外源节点时认的版式一致。
+            stream.Save(new YamlDotNet.Core.Emitter(writer, new YamlDotNet.Core.EmitterSettings().WithIndentedSequences()), assignAnchors: false);
             yaml = writer.ToString();
         }
         return (yaml, names, appliedNode, wantedMode.Length > 0 ? wantedMode : currentMode);

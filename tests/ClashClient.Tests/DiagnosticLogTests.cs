@@ -42,6 +42,12 @@ public sealed class DiagnosticLogTests : IDisposable
         Assert.False(log.Enabled);
         Assert.DoesNotContain("退出后一行", File.ReadAllText(log.Path));
         Assert.Contains("退出后一行", log.ReadTail(8192));
+
+        // --diag / --autotest（App.OnStartup）：面板 logPersist=false 和退出登录都不停落盘。
+        log.Pin("命令行诊断开关");
+        Assert.True(LogAuthorization.Apply(log, false, "账号响应 logPersist=False"));
+        log.SetAuthorized(false, "用户退出登录");
+        Assert.True(log.Enabled);
     }
 
     [Theory]

@@ -1,4 +1,5 @@
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using ClashClient.Models;
 using ClashClient.Services;
 using Xunit;
@@ -68,14 +69,9 @@ public sealed class NodeSelectionTests
     [InlineData("2026-12-20T20:30:00+08:00", null, null)]
     public void SpeedRankUsesTheSlotOfNowUntilItExpires(string now, string? slot, string? top)
     {
-        var payload = JsonSerializer.Deserialize<SpeedRankPayload>("""
-            {"expiresAt": 1797552000, "utcOffsetMinutes": 480, "ceilingMbps": 100,
-             "slots": [
-               {"name": "晚高峰", "startHour": 19, "endHour": 23,
-                "nodes": [{"name": "日本 02", "mbps": 80}, {"name": "香港 01", "mbps": 230.5}]},
-               {"name": "深夜", "startHour": 23, "endHour": 7, "nodes": [{"name": "日本 02", "mbps": 300}]}
-             ]}
-            """);
+        // 面板替身下发的 meta（seed.json），按 PanelClient 的方式读成 MetaData。
+        var seed = JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "panel", "seed.json")))!;
+        var payload = seed["meta"].Deserialize<MetaData>(JsonSerializerOptions.Web)!.SpeedRank;
         var rank = SpeedRank.FromMeta(payload, DateTimeOffset.Parse(now).ToUnixTimeSeconds());
         Assert.Equal(slot is not null, rank.Available);
         if (slot is null) return;

@@ -88,6 +88,9 @@ public sealed class PanelTests : IDisposable
     public async Task EmailCodeLoginTakesTheCodeThePanelSentAndRefusesAWrongOne()
     {
         var (device, panel) = await StartClientAsync("pc");
+        // LoadMetaAsync：meta.email_code 归一后打开验证码登录。
+        var settings = EmailCodeSettings.FromMeta(await panel.GetMetaAsync());
+        Assert.Equal((true, 60, 6), (settings.Enabled, settings.ResendSeconds, settings.CodeLength));
         Assert.Equal(60, (await panel.RequestEmailCodeAsync("a@example.com")).ResendAfter);
         var code = Regex.Match(_output.ToString(), @"email-code a@example\.com (\d{6})").Groups[1].Value;
         var wrong = code == "000000" ? "111111" : "000000";
@@ -164,6 +167,11 @@ public sealed class PanelTests : IDisposable
         Assert.Equal(appliedMode, root["mode"].ToString());
         var group = (YamlMappingNode)((YamlSequenceNode)root["proxy-groups"])[0];
         Assert.Equal(appliedNode.Length > 0 ? appliedNode : "香港 01", ((YamlSequenceNode)group["proxies"])[0].ToString());
+
+        // ConnectCoreAsync 随后并入外源/插件节点：同名的改名，并进选择组，结果仍是合法 YAML。
+        var merged = SubscriptionService.MergeIntoConfig(yaml, [new ClashClient.Models.SubscriptionNode { Name = "香港 01", Type = "ss", Server = "x.example", Port = 1 }]).Yaml;
+        group = (YamlMappingNode)((YamlSequenceNode)((YamlMappingNode)Yaml(merged).Documents[0].RootNode)["proxy-groups"])[0];
+        Assert.Equal("香港 01 ·外源", ((YamlSequenceNode)group["proxies"]).Children.Last().ToString());
     }
 
     // HandleQueueFull：在线名额满了给排位和等待；占位的设备退出后，到点重试就能取到。
@@ -217,6 +225,12 @@ public sealed class PanelTests : IDisposable
         using var request = new HttpRequestMessage(HttpMethod.Get, _server.BaseUrl + "api/client/account");
         request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
         Assert.Equal(HttpStatusCode.Unauthorized, (await http.SendAsync(request)).StatusCode);
+
+        // 面板不应答时退出登录也走完（OnLogoutClick 不接异常）。
+        await panel.LoginAsync("a@example.com", "pw-a", device.DeviceId);
+        _server.Dispose();
+        await panel.LogoutAsync();
+        Assert.False(panel.IsAuthenticated);
     }
 
     // 订阅仓库和节点缓存的落盘：加密后写，读回原文；文件不在时为 null。
