@@ -20,7 +20,6 @@ public sealed class MetaData
     public string? DelayTestUrl { get; set; }
     public int DelayTestTimeoutMs { get; set; }
 
-    [JsonPropertyName("speedRank")]
     public SpeedRankPayload? SpeedRank { get; set; }
 
     public string? LatestVersion { get; set; }

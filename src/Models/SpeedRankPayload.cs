@@ -1,5 +1,3 @@
-using System.Text.Json.Serialization;
-
 namespace ClashClient.Models;
 
 /// <summary>
@@ -10,42 +8,32 @@ namespace ClashClient.Models;
 public sealed class SpeedRankPayload
 {
     /// <summary>过期时刻（Unix 秒）；0 表示不过期。</summary>
-    [JsonPropertyName("expiresAt")]
     public long ExpiresAt { get; set; }
 
     /// <summary>时段按哪个时区划分（相对 UTC 的分钟数）。</summary>
-    [JsonPropertyName("utcOffsetMinutes")]
     public int UtcOffsetMinutes { get; set; }
 
     /// <summary>套餐速率上限；超过它的速率对用户没有区别。0 表示不限。</summary>
-    [JsonPropertyName("ceilingMbps")]
     public double CeilingMbps { get; set; }
 
-    [JsonPropertyName("slots")]
     public List<SpeedRankSlot> Slots { get; set; } = new();
 }
 
 /// <summary>一个时段：[startHour, endHour)，endHour 小于 startHour 时跨零点。</summary>
 public sealed class SpeedRankSlot
 {
-    [JsonPropertyName("name")]
     public string? Name { get; set; }
 
-    [JsonPropertyName("startHour")]
     public int StartHour { get; set; }
 
-    [JsonPropertyName("endHour")]
     public int EndHour { get; set; }
 
-    [JsonPropertyName("nodes")]
     public List<SpeedRankNode> Nodes { get; set; } = new();
 }
 
 public sealed class SpeedRankNode
 {
-    [JsonPropertyName("name")]
     public string Name { get; set; } = string.Empty;
 
-    [JsonPropertyName("mbps")]
     public double Mbps { get; set; }
 }

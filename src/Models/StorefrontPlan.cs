@@ -1,5 +1,3 @@
-using System.Text.Json.Serialization;
-
 namespace ClashClient.Models;
 
 /// <summary>商店里可购买的套餐（服务端配置）。</summary>
@@ -8,7 +6,6 @@ public sealed class StorefrontPlan
     public string Id { get; set; } = string.Empty;
     public string? Title { get; set; }
 
-    [JsonIgnore]
     public string DisplayTitle => string.IsNullOrWhiteSpace(Title) ? "套餐 " + Id : Title;
 
     public long PriceCents { get; set; }

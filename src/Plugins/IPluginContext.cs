@@ -1,9 +1,4 @@
-using ClashClient.Plugins;
-
 namespace ClashClient.DomainContracts;
 
-/// <summary>InitializeAsync 时交给插件的上下文：插件经它使用宿主的服务。</summary>
-public interface IPluginContext
-{
-    IPluginBroker Host { get; }
-}
+/// <summary>InitializeAsync 时交给插件的上下文（内置插件都用不到它，眼下没有成员）。</summary>
+public interface IPluginContext;

@@ -14,6 +14,7 @@ public sealed class LoadedPlugin
     private static readonly Encoding Utf8 = new UTF8Encoding(false);
 
     private readonly PluginHost _host;
+    private readonly string _directory;
     private readonly Action<string> _log;
     private readonly Dictionary<long, TaskCompletionSource<JsonObject>> _pending = new();
     private readonly SemaphoreSlim _writeGate = new(1, 1);
@@ -28,17 +29,13 @@ public sealed class LoadedPlugin
     internal LoadedPlugin(PluginManifest manifest, string directory, bool enabled, PluginHost host, Action<string> log)
     {
         Manifest = manifest;
-        Directory = directory;
+        _directory = directory;
         Enabled = enabled;
-        Capabilities = manifest.ResolveCapabilities();
         _host = host;
         _log = log;
     }
 
     public PluginManifest Manifest { get; }
-
-    /// <summary>插件所在的文件夹。</summary>
-    public string Directory { get; }
 
     /// <summary>用户开着它（停用的插件只列出来，不启动）。</summary>
     public bool Enabled { get; }
@@ -48,8 +45,6 @@ public sealed class LoadedPlugin
     {
         get { lock (_pending) { return _lastError; } }
     }
-
-    internal IReadOnlyList<PluginCapability> Capabilities { get; }
 
     internal bool Running
     {
@@ -73,7 +68,7 @@ public sealed class LoadedPlugin
     {
         try
         {
-            var command = PluginLauncher.Resolve(Path.Combine(Directory, Manifest.Entry));
+            var command = PluginLauncher.Resolve(Path.Combine(_directory, Manifest.Entry));
             var info = new ProcessStartInfo(command.FileName, command.Arguments)
             {
                 WorkingDirectory = workingDirectory,
@@ -343,10 +338,6 @@ public sealed class LoadedPlugin
             {
                 try { handle.Process.Kill(true); }
                 catch (InvalidOperationException) { /* 刚好自己退了 */ }
-            }
-            foreach (var extra in handle.ExtraDisposables ?? [])
-            {
-                extra.Dispose();
             }
             handle.Process.Dispose();
         }

@@ -10,7 +10,7 @@ public sealed class PluginFetcher(PluginProxySettings proxy, Action<string> log)
 {
     private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(30);
 
-    public async Task<byte[]> GetBytesAsync(string url, CancellationToken cancellationToken = default)
+    public async Task<byte[]> GetBytesAsync(string url)
     {
         var useProxy = proxy.Enabled && !string.IsNullOrWhiteSpace(proxy.Address);
         // Routes in order: true = through the proxy, false = direct.
@@ -19,21 +19,21 @@ public sealed class PluginFetcher(PluginProxySettings proxy, Action<string> log)
         {
             try
             {
-                var bytes = await GetAsync(url, routes[i], cancellationToken).ConfigureAwait(false);
+                var bytes = await GetAsync(url, routes[i]).ConfigureAwait(false);
                 if (useProxy)
                 {
                     proxy.PreferDirect = !routes[i];
                 }
                 return bytes;
             }
-            catch (Exception ex) when (i + 1 < routes.Length && !cancellationToken.IsCancellationRequested)
+            catch (Exception ex) when (i + 1 < routes.Length)
             {
                 log($"插件仓库{(routes[i] ? "经代理" : "直连")}访问失败，改为{(routes[i + 1] ? "经代理" : "直连")}：{ex.Message}");
             }
         }
     }
 
-    private async Task<byte[]> GetAsync(string url, bool viaProxy, CancellationToken cancellationToken)
+    private async Task<byte[]> GetAsync(string url, bool viaProxy)
     {
         var handler = new HttpClientHandler { UseProxy = viaProxy };
         if (viaProxy)
@@ -42,11 +42,11 @@ public sealed class PluginFetcher(PluginProxySettings proxy, Action<string> log)
         }
         using var client = new HttpClient(handler) { Timeout = Timeout };
         client.DefaultRequestHeaders.UserAgent.ParseAdd("ClashClient/" + (string.IsNullOrEmpty(BuildInfo.Version) ? "0" : BuildInfo.Version));
-        using var response = await client.GetAsync(url, cancellationToken).ConfigureAwait(false);
+        using var response = await client.GetAsync(url).ConfigureAwait(false);
         if (!response.IsSuccessStatusCode)
         {
             throw new HttpRequestException($"{url} 返回 {(int)response.StatusCode}");
         }
-        return await response.Content.ReadAsByteArrayAsync(cancellationToken).ConfigureAwait(false);
+        return await response.Content.ReadAsByteArrayAsync().ConfigureAwait(false);
     }
 }

@@ -18,7 +18,7 @@ public sealed class PluginHost(string pluginRoot, Action<string> log, Func<strin
     public Func<string, JsonObject?, CancellationToken, Task<JsonNode>>? CallHandler { get; set; }
 
     public IEnumerable<LoadedPlugin> ByCapability(PluginCapability capability)
-        => Plugins.Where(plugin => plugin.Capabilities.Contains(capability));
+        => Plugins.Where(plugin => plugin.Manifest.Requires(capability));
 
     /// <summary>
     /// 停掉正在跑的插件，重新扫描插件目录并启动开着的插件。启动超过 timeout 还没好的记为启动超时。
@@ -29,9 +29,7 @@ public sealed class PluginHost(string pluginRoot, Action<string> log, Func<strin
         await _scanGate.WaitAsync().ConfigureAwait(false);
         try
         {
-            var previous = _plugins;
-            _plugins = [];
-            await Task.WhenAll(previous.Select(plugin => plugin.StopAsync())).ConfigureAwait(false);
+            await StopAllAsync().ConfigureAwait(false);
             var found = new List<LoadedPlugin>();
             var folders = Directory.Exists(pluginRoot) ? Directory.GetDirectories(pluginRoot) : [];
             foreach (var folder in folders.Order(StringComparer.Ordinal))
@@ -85,13 +83,18 @@ public sealed class PluginHost(string pluginRoot, Action<string> log, Func<strin
         await _scanGate.WaitAsync().ConfigureAwait(false);
         try
         {
-            var previous = _plugins;
-            _plugins = [];
-            await Task.WhenAll(previous.Select(plugin => plugin.StopAsync())).ConfigureAwait(false);
+            await StopAllAsync().ConfigureAwait(false);
         }
         finally
         {
             _scanGate.Release();
         }
+    }
+
+    private async Task StopAllAsync()
+    {
+        var previous = _plugins;
+        _plugins = [];
+        await Task.WhenAll(previous.Select(plugin => plugin.StopAsync())).ConfigureAwait(false);
     }
 }

@@ -1,7 +1,7 @@
 namespace ClashClient.Plugins;
 
 /// <summary>仓库索引里的一个插件。</summary>
-public sealed class PluginIndexEntry
+public sealed record PluginIndexEntry
 {
     public string Id { get; init; } = "";
 

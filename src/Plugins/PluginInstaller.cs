@@ -35,14 +35,7 @@ public sealed class PluginInstaller(string pluginRoot)
             // An entry whose package address cannot be made absolute cannot be installed, so it is not listed.
             if (Uri.TryCreate(baseUri, entry.Url, out var url))
             {
-                entries.Add(new PluginIndexEntry
-                {
-                    Id = entry.Id,
-                    Name = entry.Name,
-                    Version = entry.Version,
-                    Description = entry.Description,
-                    Url = url.AbsoluteUri
-                });
+                entries.Add(entry with { Url = url.AbsoluteUri });
             }
         }
         return new PluginIndex { Plugins = entries };

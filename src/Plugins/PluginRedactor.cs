@@ -63,7 +63,7 @@ public static partial class PluginRedactor
     public static string Restore(string text, IReadOnlyDictionary<string, string> map)
         => Token().Replace(text, match => map.TryGetValue(match.Groups[2].Value, out var original) ? original : match.Value);
 
-    /// <summary>换回之后还有占位符的痕迹（插件改过或编造的），就是 true。</summary>
+    /// <summary>换回之后还有占位符的痕迹（插件改过或编造的），就是 true。表里的占位符都带 Marker，查 Marker 就够了。</summary>
     public static bool HasLeftoverTokens(string text, IReadOnlyDictionary<string, string> map)
-        => text.Contains(Marker, StringComparison.Ordinal) || map.Keys.Any(token => text.Contains(token, StringComparison.Ordinal));
+        => text.Contains(Marker, StringComparison.Ordinal);
 }

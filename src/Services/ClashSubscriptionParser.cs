@@ -8,7 +8,7 @@ namespace ClashClient.Services;
 /// <summary>把下载到的外源订阅(Clash YAML,取 proxies 列表)解析成节点。</summary>
 public static class ClashSubscriptionParser
 {
-    public const string ClashFormat = "clash";
+    private const string ClashFormat = "clash";
 
     public sealed record ParseResult(bool Success, string Format, string? Error, IReadOnlyList<SubscriptionNode> Nodes)
     {

@@ -30,24 +30,24 @@ public sealed class DeviceIdentity
     {
         var path = Path.Combine(dataDirectory, FileName);
         var key = ECDiffieHellman.Create();
+        byte[] blob;
         if (File.Exists(path))
         {
             var stored = JsonSerializer.Deserialize<Stored>(File.ReadAllText(path))
                          ?? throw new InvalidDataException("设备身份文件为空：" + path);
-            var blob = Convert.FromBase64String(stored.PrivateKey);
+            blob = Convert.FromBase64String(stored.PrivateKey);
             key.ImportPkcs8PrivateKey(ProtectedFile.Unprotect(blob), out _);
             DeviceId = stored.DeviceId;
-            DpapiProtected = blob[0] == (byte)'D';
         }
         else
         {
             key.GenerateKey(ECCurve.NamedCurves.nistP256);
             DeviceId = Guid.NewGuid().ToString("N");
-            var blob = ProtectedFile.Protect(key.ExportPkcs8PrivateKey(), out var dpapi);
-            DpapiProtected = dpapi;
+            blob = ProtectedFile.Protect(key.ExportPkcs8PrivateKey());
             Directory.CreateDirectory(dataDirectory);
             File.WriteAllText(path, JsonSerializer.Serialize(new Stored(DeviceId, Convert.ToBase64String(blob))));
         }
+        DpapiProtected = ProtectedFile.IsDpapi(blob);
         _key?.Dispose();
         _key = key;
         var spki = key.ExportSubjectPublicKeyInfo();

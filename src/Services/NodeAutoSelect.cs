@@ -9,10 +9,10 @@ public static class NodeAutoSelect
     public const int ScanTopN = 20;
 
     /// <summary>新节点延迟至多是当前的这个比例才换。</summary>
-    public const double SwitchRatio = 0.7;
+    private const double SwitchRatio = 0.7;
 
     /// <summary>并且至少快这么多毫秒。</summary>
-    public const int SwitchMinGainMs = 50;
+    private const int SwitchMinGainMs = 50;
 
     /// <summary>返回选中的节点名；前 topN 个里没有测通的节点时返回空串。</summary>
     public static string Pick(

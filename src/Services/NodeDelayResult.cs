@@ -4,10 +4,10 @@ namespace ClashClient.Services;
 public sealed record NodeDelayResult(NodeDelayState State, int Ms, NodeDelayTier Tier)
 {
     /// <summary>低于它算快（绿）。</summary>
-    public const int GoodBelowMs = 300;
+    private const int GoodBelowMs = 300;
 
     /// <summary>低于它算一般（黄），再高算慢（红）。</summary>
-    public const int FairBelowMs = 800;
+    private const int FairBelowMs = 800;
 
     public static NodeDelayResult Unknown { get; } = new(NodeDelayState.Unknown, 0, NodeDelayTier.Muted);
 

@@ -34,7 +34,7 @@ public static class ProtectedFile
     {
         try
         {
-            File.WriteAllBytes(path, Protect(Encoding.UTF8.GetBytes(content), out _));
+            File.WriteAllBytes(path, Protect(Encoding.UTF8.GetBytes(content)));
             return true;
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or CryptographicException)
@@ -44,18 +44,16 @@ public static class ProtectedFile
         }
     }
 
-    /// <summary>加密；<paramref name="dpapi"/> 说明用的是 DPAPI 还是本地加密。</summary>
-    internal static byte[] Protect(byte[] plain, out bool dpapi)
+    /// <summary>加密；用的是 DPAPI 还是本地加密见 <see cref="IsDpapi"/>。</summary>
+    internal static byte[] Protect(byte[] plain)
     {
         try
         {
-            var sealedData = ProtectedData.Protect(plain, null, DataProtectionScope.CurrentUser);
-            dpapi = true;
-            return [KindDpapi, .. sealedData];
+            return [KindDpapi, .. ProtectedData.Protect(plain, null, DataProtectionScope.CurrentUser)];
         }
         catch (Exception ex) when (ex is PlatformNotSupportedException or CryptographicException)
         {
-            dpapi = false;
+            // DPAPI 不可用：改用本地加密。
         }
         var iv = RandomNumberGenerator.GetBytes(12);
         var tag = new byte[16];
@@ -64,10 +62,13 @@ public static class ProtectedFile
         return [KindLocal, .. iv, .. tag, .. cipher];
     }
 
+    /// <summary><see cref="Protect"/> 的结果是否由 DPAPI 加密。</summary>
+    internal static bool IsDpapi(byte[] blob) => blob.Length > 0 && blob[0] == KindDpapi;
+
     /// <summary>解密 <see cref="Protect"/> 的结果；格式不对或被改动时抛 CryptographicException。</summary>
     internal static byte[] Unprotect(byte[] blob)
     {
-        if (blob.Length > 0 && blob[0] == KindDpapi)
+        if (IsDpapi(blob))
             return ProtectedData.Unprotect(blob[1..], null, DataProtectionScope.CurrentUser);
         if (blob.Length < 29 || blob[0] != KindLocal)
             throw new CryptographicException("不是受保护的数据。");

@@ -109,10 +109,7 @@ sealed class StubConfig
 sealed class StubConnection
 {
     public required string Id { get; init; }
-    public required string Host { get; init; }
-    public required int Port { get; init; }
     public required string[] Chains { get; init; }
-    public DateTimeOffset Start { get; } = DateTimeOffset.UtcNow;
     public long Upload;
     public long Download;
 }
@@ -120,8 +117,6 @@ sealed class StubConnection
 sealed class StubKernel(StubConfig config)
 {
     private readonly ConcurrentDictionary<string, StubConnection> _connections = new();
-    private long _uploadTotal;
-    private long _downloadTotal;
 
     public void Start()
     {
@@ -148,7 +143,7 @@ sealed class StubKernel(StubConfig config)
             switch (path)
             {
                 case ["version"]:
-                    await ReplyAsync(ctx, 200, new { version = "stand-in " + typeof(StubKernel).Assembly.GetName().Version, meta = true });
+                    await ReplyAsync(ctx, 200, new { version = "stand-in " + typeof(StubKernel).Assembly.GetName().Version });
                     break;
                 case ["proxies"]:
                     await ReplyAsync(ctx, 200, new { proxies = ProxiesSnapshot() });
@@ -169,15 +164,11 @@ sealed class StubKernel(StubConfig config)
                 case ["connections"]:
                     await ReplyAsync(ctx, 200, new
                     {
-                        downloadTotal = Interlocked.Read(ref _downloadTotal),
-                        uploadTotal = Interlocked.Read(ref _uploadTotal),
                         connections = _connections.Values.Select(c => new
                         {
                             id = c.Id,
-                            metadata = new { network = "tcp", type = "HTTP Connect", host = c.Host, destinationPort = c.Port.ToString() },
                             upload = Interlocked.Read(ref c.Upload),
                             download = Interlocked.Read(ref c.Download),
-                            start = c.Start.ToString("O"),
                             chains = c.Chains,
                         }),
                     });
@@ -196,7 +187,7 @@ sealed class StubKernel(StubConfig config)
     private Dictionary<string, object> ProxiesSnapshot()
     {
         var all = new Dictionary<string, object>();
-        foreach (var p in config.Proxies) all[p.Name] = new { name = p.Name, type = p.Type, history = Array.Empty<object>() };
+        foreach (var p in config.Proxies) all[p.Name] = new { name = p.Name, type = p.Type };
         foreach (var g in config.Groups) all[g.Name] = new { name = g.Name, type = g.Type, now = g.Members.FirstOrDefault() ?? "", all = g.Members };
         return all;
     }
@@ -269,7 +260,7 @@ sealed class StubKernel(StubConfig config)
             await downstream.WriteAsync("HTTP/1.1 502 Bad Gateway\r\nContent-Length: 0\r\n\r\n"u8.ToArray());
             return;
         }
-        var connection = new StubConnection { Id = Guid.NewGuid().ToString(), Host = host, Port = int.Parse(target[(colon + 1)..]), Chains = Route() };
+        var connection = new StubConnection { Id = Guid.NewGuid().ToString(), Chains = Route() };
         _connections[connection.Id] = connection;
         try
         {
@@ -278,22 +269,16 @@ sealed class StubKernel(StubConfig config)
             if (length > end)
             {
                 await up.WriteAsync(head.AsMemory(end, length - end));
-                Count(ref connection.Upload, ref _uploadTotal, length - end);
+                Interlocked.Add(ref connection.Upload, length - end);
             }
             await Task.WhenAll(
-                PumpAsync(downstream, up, upstream.Client, n => Count(ref connection.Upload, ref _uploadTotal, n)),
-                PumpAsync(up, downstream, client.Client, n => Count(ref connection.Download, ref _downloadTotal, n)));
+                PumpAsync(downstream, up, upstream.Client, n => Interlocked.Add(ref connection.Upload, n)),
+                PumpAsync(up, downstream, client.Client, n => Interlocked.Add(ref connection.Download, n)));
         }
         finally
         {
             _connections.TryRemove(connection.Id, out var _);
         }
-    }
-
-    private static void Count(ref long connection, ref long total, long bytes)
-    {
-        Interlocked.Add(ref connection, bytes);
-        Interlocked.Add(ref total, bytes);
     }
 
     private static async Task PumpAsync(Stream from, Stream to, Socket toSocket, Action<int> counted)

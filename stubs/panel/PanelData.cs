@@ -41,9 +41,7 @@ public sealed class StubPlan
 public sealed class StubDevice
 {
     public string Id = "";
-    public string KeyId = "";
     public byte[] PublicKey = [];
-    public string Name = "";
     public string? Account;
     /// <summary>pending / active / blocked。</summary>
     public string Status = "pending";
@@ -75,7 +73,6 @@ public sealed class PanelData
     public readonly Dictionary<string, (string Email, string DeviceId)> Tokens = new();
     public readonly Dictionary<string, (string Code, DateTimeOffset Expires)> Codes = new(StringComparer.OrdinalIgnoreCase);
     public readonly List<string> Queue = new();
-    public readonly List<string> Uploads = new();
 
     /// <summary>并入一份种子数据：出现的字段替换，accounts 按邮箱增改。configYamlFile 相对 baseDir。</summary>
     public void Apply(JsonObject seed, string baseDir)

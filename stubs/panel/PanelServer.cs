@@ -162,7 +162,6 @@ public sealed class PanelServer : IDisposable
                 return new JsonObject { ["ok"] = true };
             case ("POST", "/api/client/log"):
                 var content = Text(body, "content");
-                _data.Uploads.Add(content);
                 user.LogUploadRequested = false;
                 var size = Encoding.UTF8.GetByteCount(content);
                 _output.WriteLine($"log-upload {user.Email} {size} bytes");
@@ -183,8 +182,6 @@ public sealed class PanelServer : IDisposable
         var created = !_data.Devices.TryGetValue(id, out var device);
         device ??= _data.Devices[id] = new StubDevice { Id = id };
         device.PublicKey = key;
-        device.KeyId = Text(body, "keyId");
-        device.Name = Text(body, "name");
         return new JsonObject { ["created"] = created, ["status"] = device.Status };
     }
 
