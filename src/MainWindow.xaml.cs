@@ -224,11 +224,8 @@ public partial class MainWindow : Window
         _tray.ShowRequested += () => _ = Dispatcher.InvokeAsync(RestoreFromTray);
         _tray.ToggleConnectRequested += () => _ = Dispatcher.InvokeAsync(async () =>
         {
-            await RunBusyAsync(async () =>
-            {
-                if (_connected) await DisconnectAsync();
-                else await ConnectAsync();
-            }, _connected ? "正在断开…" : "正在连接…");
+            if (_connected) await RunBusyAsync(DisconnectAsync, "正在断开…");
+            else await ConnectAsync();
         });
         _tray.ExitRequested += () => _ = Dispatcher.InvokeAsync(ExitApplication);
 

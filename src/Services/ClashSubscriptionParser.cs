@@ -28,7 +28,7 @@ public static class ClashSubscriptionParser
         {
             stream.Load(new StringReader(raw));
         }
-        catch (YamlException ex)
+        catch (Exception ex) when (ex is YamlException or InvalidOperationException)
         {
             return ParseResult.Fail("订阅内容不是有效的 Clash 配置：" + ex.Message);
         }

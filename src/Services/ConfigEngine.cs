@@ -102,7 +102,7 @@ public sealed class ConfigEngine
     {
         var stream = new YamlStream();
         try { stream.Load(new StringReader(yaml)); }
-        catch (YamlException) { return 0; }
+        catch (Exception ex) when (ex is YamlException or InvalidOperationException) { return 0; }
         if (stream.Documents.Count == 0 || stream.Documents[0].RootNode is not YamlMappingNode root
             || !root.Children.TryGetValue(new YamlScalarNode("proxies"), out var proxies)
             || proxies is not YamlSequenceNode list)

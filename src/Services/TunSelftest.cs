@@ -44,8 +44,10 @@ public static class TunSelftest
 
         // 2. 内核是否就绪（下载过没有）。
         output.AppendLine();
-        var dataDirectory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Braritix");
-        var kernel = FindKernel(dataDirectory);
+        var dataDirectory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ClashClient");
+        string? kernel;
+        try { kernel = RealKernelRunner.FindKernelBinary(AppContext.BaseDirectory, dataDirectory); }
+        catch (FileNotFoundException) { kernel = null; }
         output.AppendLine("内核已释放：" + (kernel ?? "没找到（先正常连接一次客户端）"));
         if (kernel is null)
             allPassed = false;
@@ -68,19 +70,5 @@ public static class TunSelftest
         }
 
         return allPassed ? 0 : 1;
-    }
-
-    /// <summary>在数据目录 bin 下找第一个大于 1 MiB 的 mihomo-*.exe。</summary>
-    private static string? FindKernel(string dataDirectory)
-    {
-        var binDirectory = Path.Combine(dataDirectory, "bin");
-        if (!Directory.Exists(binDirectory))
-            return null;
-
-        foreach (var path in Directory.EnumerateFiles(binDirectory, "mihomo-*.exe"))
-            if (new FileInfo(path).Length > 1024 * 1024)
-                return path;
-
-        return null;
     }
 }

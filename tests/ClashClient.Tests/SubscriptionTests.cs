@@ -133,6 +133,7 @@ public sealed class SubscriptionTests : IDisposable
     [InlineData("", "订阅内容为空")]
     [InlineData("<html><body>请登录</body></html>", "没有 proxies")]
     [InlineData("proxies: [", "不是有效的 Clash 配置")]
+    [InlineData("proxies:\n  - name: a\n    type: [ss\n    server: 1.2.3.4\n", "不是有效的 Clash 配置")]
     [InlineData("proxies: []", "订阅里没有可用的节点")]
     [InlineData("proxies:\n  - {name: a, port: 1}\n", "订阅里没有可用的节点")]
     public async Task UnusableContent_FailsWithReason(string raw, string reason)
