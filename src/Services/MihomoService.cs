@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.Net.Http;
 using System.Net.Http.Headers;
-using System.Text;
 using System.Text.Json;
 
 namespace ClashClient.Services;
@@ -61,17 +60,7 @@ public sealed class MihomoService : IDisposable
         Directory.CreateDirectory(KernelDataDirectory);
         var process = new Process
         {
-            StartInfo = new ProcessStartInfo
-            {
-                FileName = kernelPath,
-                ArgumentList = { "-d", KernelDataDirectory, "-f", "-" },
-                UseShellExecute = false,
-                CreateNoWindow = true,
-                RedirectStandardInput = true,
-                RedirectStandardOutput = true,
-                RedirectStandardError = true,
-                StandardInputEncoding = new UTF8Encoding(false),
-            },
+            StartInfo = RealKernelRunner.KernelStartInfo(kernelPath, KernelDataDirectory),
             EnableRaisingEvents = true,
         };
         process.OutputDataReceived += static (_, _) => { };

@@ -33,17 +33,8 @@ public sealed class RealKernelRunner : IKernelRunner
             Process started;
             try
             {
-                started = Process.Start(new ProcessStartInfo
-                {
-                    FileName = kernelPath,
-                    ArgumentList = { "-d", dataDirectory, "-f", "-" },
-                    UseShellExecute = false,
-                    CreateNoWindow = true,
-                    RedirectStandardInput = true,
-                    RedirectStandardOutput = true,
-                    RedirectStandardError = true,
-                    StandardInputEncoding = new UTF8Encoding(false),
-                }) ?? throw new InvalidOperationException("内核进程没有起来。");
+                started = Process.Start(KernelStartInfo(kernelPath, dataDirectory))
+                    ?? throw new InvalidOperationException("内核进程没有起来。");
                 started.OutputDataReceived += static (_, _) => { };
                 started.ErrorDataReceived += static (_, _) => { };
                 started.BeginOutputReadLine();
@@ -103,6 +94,19 @@ public sealed class RealKernelRunner : IKernelRunner
     }
 
     /// <summary>先找客户端目录里随附的内核，再找数据目录 bin 下释放的内核。</summary>
+    /// <summary>内核的启动方式：-d 数据目录 -f -，配置从标准输入写进去。</summary>
+    internal static ProcessStartInfo KernelStartInfo(string kernelPath, string dataDirectory) => new()
+    {
+        FileName = kernelPath,
+        ArgumentList = { "-d", dataDirectory, "-f", "-" },
+        UseShellExecute = false,
+        CreateNoWindow = true,
+        RedirectStandardInput = true,
+        RedirectStandardOutput = true,
+        RedirectStandardError = true,
+        StandardInputEncoding = new UTF8Encoding(false),
+    };
+
     internal static string FindKernelBinary(string clientDirectory, string dataDirectory)
     {
         string[] candidates =
