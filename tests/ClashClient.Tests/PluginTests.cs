@@ -1,6 +1,5 @@
 using System.IO.Compression;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Text.Json.Nodes;
 using ClashClient.Plugins;
@@ -177,7 +176,7 @@ public sealed class PluginTests : IDisposable
             $"{{\"plugins\":[{{\"id\":\"test.repo-plugin\",\"name\":\"仓库插件\",\"version\":\"{version}\",\"url\":\"pkg/{version}.zip\"}}]}}");
         Publish("1.0.0");
         using var server = new HttpListener();
-        var port = FreePort();
+        var port = KernelTests.FreePort();
         server.Prefixes.Add($"http://127.0.0.1:{port}/");
         server.Start();
         _ = Task.Run(async () =>
@@ -194,7 +193,7 @@ public sealed class PluginTests : IDisposable
         var repoUrl = $"http://127.0.0.1:{port}/index.json";
 
         // A proxy that refuses connections: the fetcher goes direct and remembers that.
-        var proxy = new PluginProxySettings { Enabled = true, Address = $"http://127.0.0.1:{FreePort()}" };
+        var proxy = new PluginProxySettings { Enabled = true, Address = $"http://127.0.0.1:{KernelTests.FreePort()}" };
         var installer = new PluginInstaller(Root);
         var index = await installer.FetchIndexAsync(repoUrl, new PluginFetcher(proxy, _log.Add));
         Assert.Equal($"http://127.0.0.1:{port}/pkg/1.0.0.zip", index.Plugins[0].Url);
@@ -220,14 +219,5 @@ public sealed class PluginTests : IDisposable
         installer.Uninstall("test.repo-plugin");
         Assert.Equal(0, await host.ScanAsync(TimeSpan.FromSeconds(10)));
         server.Stop();
-    }
-
-    private static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
     }
 }
