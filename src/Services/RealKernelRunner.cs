@@ -93,7 +93,6 @@ public sealed class RealKernelRunner : IKernelRunner
         }
     }
 
-    /// <summary>先找客户端目录里随附的内核，再找数据目录 bin 下释放的内核。</summary>
     /// <summary>内核的启动方式：-d 数据目录 -f -，配置从标准输入写进去。</summary>
     internal static ProcessStartInfo KernelStartInfo(string kernelPath, string dataDirectory) => new()
     {
@@ -107,6 +106,7 @@ public sealed class RealKernelRunner : IKernelRunner
         StandardInputEncoding = new UTF8Encoding(false),
     };
 
+    /// <summary>先找客户端目录里随附的内核，再找数据目录 bin 下释放的内核。</summary>
     internal static string FindKernelBinary(string clientDirectory, string dataDirectory)
     {
         string[] candidates =
