@@ -71,6 +71,7 @@ public partial class MainWindow : Window
     private bool _forcePopupShown;
     private ForcePopupState _popupState = new();
     private MetaData? _pendingPopupMeta;
+    private FeatureFlags? _siteFeatures;
     private bool _pendingPopupBlockedByUpdate;
     private bool _shuttingDown;
     private string _delayTestUrl = "HTTP://www.gstatic.com/generate_204";
@@ -710,14 +711,12 @@ public partial class MainWindow : Window
             // Index 0 is the auto option, so node i in _proxyNames sits at combo index i + 1. A
             // missing name gives IndexOf = -1, so index 0.
             var index = selected.Length == 0 ? 0 : _proxyNames.IndexOf(selected) + 1;
-            if (index > 0)
+            if (index > 0 || selected.Length == 0)
             {
                 NodeCombo.SelectedIndex = index;
             }
             else
             {
-                // This branch also runs when the saved choice was already auto (an empty name),
-                // which then rewrites the setting and shows the notice.
                 NodeCombo.SelectedIndex = 0;
                 _settings.SelectedNode = string.Empty;
                 SaveSettings();
@@ -1260,8 +1259,8 @@ public partial class MainWindow : Window
     {
         var node = envelope.AppliedNode ?? string.Empty;
         // The panel's applied node overwrites the saved choice. An empty AppliedNode turns it back
-        // to auto.
-        if (node != _settings.SelectedNode)
+        // to auto. With auto chosen, the panel echoing the auto pick back keeps the choice auto.
+        if (node != _settings.SelectedNode && !(_settings.SelectedNode.Length == 0 && node == _autoSelectedNode))
         {
             App.Log($"节点选择已被服务端校准：{_settings.SelectedNode} → {node}");
             _settings.SelectedNode = node;
@@ -1820,6 +1819,7 @@ public partial class MainWindow : Window
             }
 
             var features = meta.Features;
+            _siteFeatures = features;
             if (features != null)
             {
                 NodeCombo.IsEnabled = features.NodeSelection;
@@ -2284,6 +2284,8 @@ public partial class MainWindow : Window
         }
         finally
         {
+            // 连接失败时开关回到未连接；排队等重试时保持打开，关掉它就是取消排队。
+            ConnectToggle.IsChecked = _connected || _queueRetryCts != null;
             _connecting = false;
             UpdateConnectVisual();
         }
@@ -3263,12 +3265,11 @@ public partial class MainWindow : Window
         LogoutButton.IsEnabled = enabled;
         CodeLoginButton.IsEnabled = enabled;
         ForgotPasswordButton.IsEnabled = enabled;
-        // Re-enabling also re-enables the node and mode controls that meta may have disabled
-        // through features.
-        NodeCombo.IsEnabled = enabled;
-        RefreshNodesButton.IsEnabled = enabled;
-        ModeRuleRadio.IsEnabled = enabled;
-        ModeGlobalRadio.IsEnabled = enabled;
+        // The node and mode controls that meta disabled through features stay disabled.
+        NodeCombo.IsEnabled = enabled && (_siteFeatures?.NodeSelection ?? true);
+        RefreshNodesButton.IsEnabled = enabled && (_siteFeatures?.NodeSelection ?? true);
+        ModeRuleRadio.IsEnabled = enabled && (_siteFeatures?.ModeSelection ?? true);
+        ModeGlobalRadio.IsEnabled = enabled && (_siteFeatures?.ModeSelection ?? true);
         SettingsButton.IsEnabled = enabled;
         PurchaseButton.IsEnabled = enabled;
     }

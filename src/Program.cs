@@ -55,8 +55,9 @@ public partial class App : Application
         }
 
         Log("=== OnStartup ===");
-        // 参数在日志里脱敏：autotest 会在命令行传密码。
-        Log("命令行参数：" + string.Join(" ", args.Select(MaskArgument)));
+        // 参数在日志里脱敏：autotest 会在命令行传密码（--autotest 后第二个值），密码里带 @ 也要盖住。
+        Log("命令行参数：" + string.Join(" ", args.Select((argument, i) =>
+            i >= 2 && args[i - 2] == "--autotest" ? "***" : MaskArgument(argument))));
         if (diag)
         {
             Log("诊断开关已打开：本次运行无论面板授权与否都落盘（" + DiagnosticLog.Current.Path + "）");

@@ -1,5 +1,7 @@
 using System.Net;
 using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Net.Sockets;
 using System.Text;
 using System.Text.Json.Nodes;
 
@@ -51,10 +53,11 @@ public sealed class PluginBroker : IPluginBroker
         "Content-Type", "Accept"
     };
 
-    private static readonly HttpClient Client = new(new HttpClientHandler
+    private static readonly HttpClient Client = new(new SocketsHttpHandler
     {
         AllowAutoRedirect = false,
-        UseCookies = false
+        UseCookies = false,
+        ConnectCallback = ConnectCheckedAsync
     }) { Timeout = Timeout };
 
     private readonly Func<PluginHostSnapshot> _snapshot;
@@ -79,12 +82,19 @@ public sealed class PluginBroker : IPluginBroker
         }
 
         using var message = new HttpRequestMessage(new HttpMethod(request.Method), request.Url);
+        string? contentType = null;
         foreach (var header in request.Headers)
         {
-            if (AllowedHeaders.Contains(header.Key))
+            // Content-Type 是内容头，请求头收不下，留给请求体。
+            if (AllowedHeaders.Contains(header.Key) && !message.Headers.TryAddWithoutValidation(header.Key, header.Value))
             {
-                message.Headers.TryAddWithoutValidation(header.Key, header.Value);
+                contentType = header.Value;
             }
+        }
+
+        if (request.Body.Length > 0 && request.Method.ToUpperInvariant() is ("POST" or "PUT" or "PATCH"))
+        {
+            message.Content = new StringContent(request.Body, Encoding.UTF8, ContentType(contentType));
         }
 
         using var response = await Client.SendAsync(message, HttpCompletionOption.ResponseHeadersRead, cancellationToken)
@@ -126,20 +136,23 @@ public sealed class PluginBroker : IPluginBroker
         }
 
         using var request = new HttpRequestMessage(new HttpMethod(httpMethod), url);
+        string? contentType = null;
         if (parameters?["headers"] is JsonObject headers)
         {
             foreach (var header in headers)
             {
-                if (AllowedHeaders.Contains(header.Key) && header.Value != null)
+                // Content-Type 是内容头，请求头收不下，留给请求体。
+                if (AllowedHeaders.Contains(header.Key) && header.Value != null
+                    && !request.Headers.TryAddWithoutValidation(header.Key, header.Value.GetValue<string>()))
                 {
-                    request.Headers.TryAddWithoutValidation(header.Key, header.Value.GetValue<string>());
+                    contentType = header.Value.GetValue<string>();
                 }
             }
         }
 
         if (body.Length > 0 && httpMethod is ("POST" or "PUT" or "PATCH"))
         {
-            request.Content = new StringContent(body, Encoding.UTF8, "text/plain");
+            request.Content = new StringContent(body, Encoding.UTF8, ContentType(contentType));
         }
 
         using var response = await Client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, cancellationToken)
@@ -153,6 +166,36 @@ public sealed class PluginBroker : IPluginBroker
             ["body"] = Encoding.UTF8.GetString(slice),
             ["truncated"] = truncated
         };
+    }
+
+    /// <summary>请求体的类型：插件给的 Content-Type，没给或写坏了按纯文本。</summary>
+    private static MediaTypeHeaderValue ContentType(string? value)
+        => MediaTypeHeaderValue.TryParse(value, out var parsed) ? parsed : new MediaTypeHeaderValue("text/plain") { CharSet = "utf-8" };
+
+    /// <summary>
+    /// 真正连接时再解析一次，只连通过检查的地址：两次解析的结果可能不同，连的必须是查过的那个。
+    /// 经代理时连的是代理本身，目标由代理去解析。
+    /// </summary>
+    private static async ValueTask<Stream> ConnectCheckedAsync(SocketsHttpConnectionContext context, CancellationToken cancellationToken)
+    {
+        var addresses = await Dns.GetHostAddressesAsync(context.DnsEndPoint.Host, cancellationToken).ConfigureAwait(false);
+        var direct = string.Equals(context.DnsEndPoint.Host, context.InitialRequestMessage.RequestUri?.IdnHost, StringComparison.OrdinalIgnoreCase);
+        if (direct && addresses.Any(IsBlocked))
+        {
+            throw new PluginException("不允许访问内网或本机地址");
+        }
+
+        var socket = new Socket(SocketType.Stream, ProtocolType.Tcp) { NoDelay = true };
+        try
+        {
+            await socket.ConnectAsync(addresses, context.DnsEndPoint.Port, cancellationToken).ConfigureAwait(false);
+            return new NetworkStream(socket, ownsSocket: true);
+        }
+        catch
+        {
+            socket.Dispose();
+            throw;
+        }
     }
 
     /// <summary>校验一个 URL 能不能发。</summary>

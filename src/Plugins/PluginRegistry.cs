@@ -659,9 +659,7 @@ public sealed class PluginRegistry
         }
         foreach (var plugin in _host.ByCapability(PluginCapability.Hooks))
         {
-            // Hook dispatch checks the per-event switch only. It does not check Enabled or
-            // LastError.
-            if (!FeaturesOf(plugin).IsHookEnabled(eventName, plugin.Manifest))
+            if (!plugin.Enabled || plugin.LastError is not null || !FeaturesOf(plugin).IsHookEnabled(eventName, plugin.Manifest))
             {
                 continue;
             }

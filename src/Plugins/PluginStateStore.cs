@@ -307,10 +307,13 @@ public sealed class PluginStateStore
             return;
         }
 
-        // Read-modify-write without holding the lock across both steps; two concurrent calls for
-        // one plugin can lose one of the changes.
-        PluginFeatureSettings current = Features(pluginId);
-        SaveFeatures(pluginId, current.WithFeature(capabilityWireName, enabled));
+        // The lock is held across the read and the write, so two concurrent calls for one plugin
+        // keep both changes.
+        lock (_gate)
+        {
+            PluginFeatureSettings current = Features(pluginId);
+            SaveFeatures(pluginId, current.WithFeature(capabilityWireName, enabled));
+        }
     }
 
     /// <summary>打开或关闭插件清单声明的一个钩子订阅，并立即写入磁盘。</summary>

@@ -27,7 +27,8 @@ public static class InstallerUpdater
             return false;
         }
 
-        if (uri.Scheme != Uri.UriSchemeHttp && uri.Scheme != Uri.UriSchemeHttps)
+        // 下载完会静默运行：只认 https，明文链接交给浏览器打开。
+        if (uri.Scheme != Uri.UriSchemeHttps)
         {
             return false;
         }

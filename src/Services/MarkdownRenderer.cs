@@ -459,13 +459,12 @@ public static class MarkdownRenderer
         if (cursor < source.Length)
             spans.Add(new Span(SpanKind.Text, source[cursor..]));
 
-        // Placeholders are turned back into their literal characters only inside Text spans. With
+        // Placeholders are turned back into their literal characters in every span's text. With
         // the example above, the single Text span reads "*a*" again.
         if (escapes.Count > 0)
         {
             for (int j = 0; j < spans.Count; j++)
             {
-                if (spans[j].Kind != SpanKind.Text) continue;
                 string t = spans[j].Text;
                 if (!t.Contains('\u0001')) continue;
 

@@ -27,7 +27,8 @@ public sealed class RealKernelRunner : IKernelRunner
         {
             StopLocked();
 
-            var kernelPath = FindKernelBinary(clientDirectory, dataDirectory);
+            // 只从组件自己的安装目录找内核：请求里的目录由调用方决定，不能拿来挑以 SYSTEM 身份运行的程序。
+            var kernelPath = FindKernelBinary(AppContext.BaseDirectory, AppContext.BaseDirectory);
             Directory.CreateDirectory(dataDirectory);
 
             Process started;

@@ -149,6 +149,17 @@ public sealed class SubscriptionService
             return new MergeResult(configYaml, 0, Array.Empty<string>());
         }
 
+        // 行内写的空列表（proxies: []）改成块写法，节点条目才能接在下面；别的行内值接不上，原样返回。
+        var inlineValue = lines[proxiesStart]["proxies:".Length..].Trim();
+        if (inlineValue == "[]")
+        {
+            lines[proxiesStart] = "proxies:";
+        }
+        else if (inlineValue.Length > 0 && !inlineValue.StartsWith('#'))
+        {
+            return new MergeResult(configYaml, 0, Array.Empty<string>());
+        }
+
         // 顶层块的边界：从起始行往下找第一个非缩进、非注释的行。
         var proxiesEnd = BlockEnd(lines, proxiesStart);
 
@@ -302,8 +313,9 @@ public sealed class SubscriptionService
         }
         if (proxyListStart < 0)
         {
-            // 组里没有自己的 proxies 列表：插到组的开头。
-            return groupNameIndex + 1;
+            // 组里没有自己的 proxies 列表（比如只用 use:）：在组的开头补一个。
+            lines.Insert(groupNameIndex + 1, "    proxies:");
+            return groupNameIndex + 2;
         }
         // 跳过 proxies 下面已有的缩进项。
         var insertAt = proxyListStart + 1;

@@ -570,13 +570,14 @@ public sealed class SubscriptionStore
                 currentProperty.ValueKind == JsonValueKind.String)
             {
                 // This is read before the subscriptions check. If the object has no subscriptions
-                // array, the load fails anyway.
+                // array, the load fails and the id is dropped again.
                 _currentId = currentProperty.GetString() ?? string.Empty;
             }
 
             if (!root.TryGetProperty("subscriptions", out collection) ||
                 collection.ValueKind != JsonValueKind.Array)
             {
+                _currentId = string.Empty;
                 return false;
             }
         }

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.IO.Pipes;
+using System.Security.Principal;
 using System.Text;
 
 namespace ClashClient.Services;
@@ -77,14 +78,19 @@ public static class TunBridge
     public static string? HostVersion()
         => Send(new TunRequest { Cmd = TunRequest.Ping }, 1000)?.HostVersion;
 
-    /// <summary>连上管道；连不上返回 null。</summary>
+    /// <summary>连上管道；连不上或管道不是组件建的返回 null。</summary>
     private static NamedPipeClientStream? Connect(int timeoutMs, PipeOptions options = PipeOptions.None)
     {
         var pipe = new NamedPipeClientStream(".", PipeName, PipeDirection.InOut, options);
         try
         {
             pipe.Connect(timeoutMs);
-            return pipe;
+            // 只认 SYSTEM 或管理员建的管道：组件没在跑时，普通用户可以抢先建一个同名管道冒充它。
+            var owner = pipe.GetAccessControl().GetOwner(typeof(SecurityIdentifier)) as SecurityIdentifier;
+            if (owner is not null && (owner.IsWellKnown(WellKnownSidType.LocalSystemSid) || owner.IsWellKnown(WellKnownSidType.BuiltinAdministratorsSid)))
+                return pipe;
+            pipe.Dispose();
+            return null;
         }
         catch
         {

@@ -123,8 +123,9 @@ public sealed class KernelTests : IDisposable
         var dispatcher = new TunHostDispatcher(new RealKernelRunner(), "test");
         string Start(string config) => dispatcher.Handle(TunProtocol.Encode(new TunRequest
         {
+            // 组件只用自己目录里的内核，请求里的客户端目录（这里没有内核）不算数。
             Cmd = TunRequest.Start, Config = config, DataDirectory = KernelDir,
-            ClientDirectory = AppContext.BaseDirectory, ControllerPort = _controllerPort,
+            ClientDirectory = _root, ControllerPort = _controllerPort,
         }));
 
         var refused = TunProtocol.DecodeReply(Start(Yaml))!;

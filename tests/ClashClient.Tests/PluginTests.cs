@@ -135,6 +135,9 @@ public sealed class PluginTests : IDisposable
         Assert.Equal(Yaml + "# builtin\n", await registry.TransformConfigAsync(Yaml));
         Assert.Contains(_log, line => line.Contains("残留脱敏占位符"));
         Assert.Contains(_log, line => line.Contains("probe broke"));
+        // Hooks skip the switched-off and the crashed plugin instead of calling them.
+        await registry.RunHookAsync(PluginHookEvent.ConnectBefore);
+        Assert.DoesNotContain(_log, line => line.Contains("钩子"));
     }
 
     [Theory]

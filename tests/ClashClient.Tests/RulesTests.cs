@@ -22,7 +22,15 @@ public sealed class RulesTests
         var d = VersionCheck.Evaluate(current, latest, min, force, " https://dl.example/setup.exe ", null);
         Assert.Equal((available, must, shownLatest), (d.UpdateAvailable, d.MustUpdate, d.LatestVersion));
         Assert.Equal(("https://dl.example/setup.exe", ""), (d.DownloadUrl, d.Notes));
+        // 一键更新只下载 https 的安装包；明文链接去浏览器。
+        Assert.True(InstallerUpdater.IsDirectInstallerUrl(d.DownloadUrl));
+        Assert.False(InstallerUpdater.IsDirectInstallerUrl("http://dl.example/setup.exe"));
     }
+
+    // MainWindow 公告：MarkdownRenderer.Render 渲染 Parse 出的行内段；转义的字符在样式里也按字面显示。
+    [Fact]
+    public void AnnouncementEscapeInsideBoldStaysLiteral()
+        => Assert.Equal("a*b", MarkdownRenderer.ToPlainText(MarkdownRenderer.Parse("**a\\*b**")));
 
     // MainWindow.ConnectCoreAsync：ConnectionPlanner.Resolve(SelectedConnection, TunChannelAvailable())。
     [Theory]

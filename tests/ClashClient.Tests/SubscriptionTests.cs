@@ -99,6 +99,12 @@ public sealed class SubscriptionTests : IDisposable
         Assert.Equal("c.example", Str((YamlMappingNode)proxies[3], "sni"));
         AssertPlain((YamlMappingNode)proxies[3], "skip-cert-verify", "false");
 
+        // A panel config with an empty inline proxies list and a chosen group that only uses providers.
+        var bare = Yaml(SubscriptionService.MergeIntoConfig("proxies: []\nproxy-groups:\n  - name: 节点选择\n    type: select\n    use:\n      - p\n",
+            [new SubscriptionNode { Name = "JP", Type = "ss", Server = "b.example", Port = 1 }]).Yaml);
+        Assert.Equal("JP", Str(Seq(bare, "proxies").Single(), "name"));
+        Assert.Equal("JP", ((YamlScalarNode)Seq(Seq(bare, "proxy-groups").Single(), "proxies").Single()).Value);
+
         var recorded = store.Get(sub.Id);
         Assert.Equal(3, recorded.NodeCount);
         Assert.Equal(string.Empty, recorded.LastError);
