@@ -328,11 +328,15 @@ public sealed class PluginStateStore
             return;
         }
 
-        PluginFeatureSettings current = Features(pluginId);
-        PluginFeatureSettings updated = current.WithHook(hookWireName, enabled, manifest);
-        // Normalising against the manifest before saving keeps hook settings limited to what the
-        // manifest allows.
-        SaveFeatures(pluginId, updated.Normalized(manifest));
+        // Held across the read and the write, as in SetFeatureEnabled.
+        lock (_gate)
+        {
+            PluginFeatureSettings current = Features(pluginId);
+            PluginFeatureSettings updated = current.WithHook(hookWireName, enabled, manifest);
+            // Normalising against the manifest before saving keeps hook settings limited to what the
+            // manifest allows.
+            SaveFeatures(pluginId, updated.Normalized(manifest));
+        }
     }
 
     /// <summary>取插件已授权的权限。</summary>
