@@ -3266,10 +3266,12 @@ public partial class MainWindow : Window
         CodeLoginButton.IsEnabled = enabled;
         ForgotPasswordButton.IsEnabled = enabled;
         // The node and mode controls that meta disabled through features stay disabled.
-        NodeCombo.IsEnabled = enabled && (_siteFeatures?.NodeSelection ?? true);
-        RefreshNodesButton.IsEnabled = enabled && (_siteFeatures?.NodeSelection ?? true);
-        ModeRuleRadio.IsEnabled = enabled && (_siteFeatures?.ModeSelection ?? true);
-        ModeGlobalRadio.IsEnabled = enabled && (_siteFeatures?.ModeSelection ?? true);
+        var nodeSelection = enabled && (_siteFeatures?.NodeSelection ?? true);
+        var modeSelection = enabled && (_siteFeatures?.ModeSelection ?? true);
+        NodeCombo.IsEnabled = nodeSelection;
+        RefreshNodesButton.IsEnabled = nodeSelection;
+        ModeRuleRadio.IsEnabled = modeSelection;
+        ModeGlobalRadio.IsEnabled = modeSelection;
         SettingsButton.IsEnabled = enabled;
         PurchaseButton.IsEnabled = enabled;
     }
