@@ -50,9 +50,9 @@ public static class PluginUpdateChecker
 
         // Each part uses only its leading digits, so "1.2.3-beta" parses as 1,2,3 and any
         // prerelease suffix is ignored.
-        int[]? a = Parse(repoVersion), b = Parse(installedVersion);
+        int[]? repoParts = Parse(repoVersion), installedParts = Parse(installedVersion);
 
-        if (a is null || b is null)
+        if (repoParts is null || installedParts is null)
         {
             // 无法按数字比较的版本号，退化为字符串是否不同。
             return !string.Equals(repoVersion, installedVersion, StringComparison.OrdinalIgnoreCase);
@@ -60,11 +60,11 @@ public static class PluginUpdateChecker
 
         // Missing parts count as zero: "1.2" and "1.2.0" compare equal, while "1.10" is newer than
         // "1.9".
-        int length = Math.Max(a.Length, b.Length);
+        int length = Math.Max(repoParts.Length, installedParts.Length);
         for (int i = 0; i < length; i++)
         {
-            int left = i < a.Length ? a[i] : 0;
-            int right = i < b.Length ? b[i] : 0;
+            int left = i < repoParts.Length ? repoParts[i] : 0;
+            int right = i < installedParts.Length ? installedParts[i] : 0;
             if (left != right)
             {
                 return left > right;

@@ -176,42 +176,42 @@ public sealed class ErrorLogService
         }
 
         string s = input;
-        TimeSpan t = TimeSpan.FromSeconds(2);
+        TimeSpan timeout = TimeSpan.FromSeconds(2);
 
         // 节点端口：server_port: 443 / port: 7893
         s = Regex.Replace(s,
             @"(?i)(\b(?:server[_-]?port|port|ports|port-range)\b\s*[:=]\s*[""']?)\d{1,5}\b",
-            "$1<port>", RegexOptions.None, t);
+            "$1<port>", RegexOptions.None, timeout);
 
         // 节点服务器：server: x / sni / address（含域名、IPv4、IPv6）
         s = Regex.Replace(s,
             @"(?i)(\b(?:server|servername|sni|address)\b\s*[:=]\s*[""']?)([A-Za-z0-9][A-Za-z0-9._-]*\.[A-Za-z0-9._-]+|\d{1,3}(?:\.\d{1,3}){3})([""']?)",
-            "$1<node-host>$3", RegexOptions.None, t);
+            "$1<node-host>$3", RegexOptions.None, timeout);
         s = Regex.Replace(s,
             @"(?i)(\b(?:server|servername|sni|address)\b\s*[:=]\s*[""']?)([0-9a-fA-F]{0,4}:[0-9a-fA-F:]{2,})([""']?)",
-            "$1<node-host>$3", RegexOptions.None, t);
+            "$1<node-host>$3", RegexOptions.None, timeout);
 
         // URL 内嵌凭据
         s = Regex.Replace(s,
             @"([a-zA-Z][a-zA-Z0-9+.-]*://)[^/\s:@]+:[^/\s:@]+@",
-            "$1<redacted>@", RegexOptions.None, t);
+            "$1<redacted>@", RegexOptions.None, timeout);
 
         // 裸 IPv6 节点地址（非 URL 包裹）
         s = Regex.Replace(s,
             @"\[[0-9a-fA-F:]{2,}\](?::\d{1,5})?",
-            "<node-addr>", RegexOptions.None, t);
+            "<node-addr>", RegexOptions.None, timeout);
 
         // 节点/服务器 IPv4（含端口）
         s = Regex.Replace(s, @"\b\d{1,3}(?:\.\d{1,3}){3}(?::\d{1,5})?\b",
-            "<ip>", RegexOptions.None, t);
+            "<ip>", RegexOptions.None, timeout);
 
         // 裸露的 域名:端口 对
         s = Regex.Replace(s, @"\b[A-Za-z0-9][A-Za-z0-9-]*(?:\.[A-Za-z0-9][A-Za-z0-9-]*)+:\d{1,5}\b",
-            "<node-addr>", RegexOptions.None, t);
+            "<node-addr>", RegexOptions.None, timeout);
 
         // 裸露域名
         s = Regex.Replace(s, @"\b(?!(?:System|Microsoft|Windows|Newtonsoft|ClashClient|Clash)\.)(?!(?:localhost|example\.(?:com|org|net))\b)[A-Za-z0-9][A-Za-z0-9-]*(?:\.[A-Za-z0-9][A-Za-z0-9-]*)*\.(?:com|net|org|xyz|top|cn|io|me|cc|info|biz|site|online|shop|vip|club|live|fun|space|website|host|press|store|tech|link|app|dev|pro|asia|co|us|uk|de|jp|hk|sg|tw|kr|ru|fr|nl|ca|au|in|id|my|th|vn|ph|tr|br|mx|es|it|se|no|fi|dk|pl|ch|at|be|ie|pt|gr|cz|ro|hu|bg|hr|sk|si|lt|lv|ee|ua|by|kz|za|eg|ng|ke|ma|sa|ae|il)\b",
-            "<domain>", RegexOptions.None, t);
+            "<domain>", RegexOptions.None, timeout);
 
         // 节点密钥类键值
         foreach (string key in new[]
@@ -222,15 +222,15 @@ public sealed class ErrorLogService
         {
             s = Regex.Replace(s,
                 $@"(?i)(\b{Regex.Escape(key)}\b\s*[:=]\s*[""']?)([^\s""',}}]{{4,}})([""']?)",
-                "$1<redacted>$3", RegexOptions.None, t);
+                "$1<redacted>$3", RegexOptions.None, timeout);
         }
 
         // 订阅链接整段
         s = Regex.Replace(s, @"(?i)https?://[^\s""']*(?:token|key|sub|subscribe|api)[^\s""']*",
-            "<url>", RegexOptions.None, t);
+            "<url>", RegexOptions.None, timeout);
 
         // Windows 用户路径
-        s = Regex.Replace(s, @"(?i)([A-Za-z]:\\Users\\)[^\\\s""']+", "$1<user>", RegexOptions.None, t);
+        s = Regex.Replace(s, @"(?i)([A-Za-z]:\\Users\\)[^\\\s""']+", "$1<user>", RegexOptions.None, timeout);
 
         return s;
     }

@@ -621,7 +621,7 @@ public static class MarkdownRenderer
         };
 
         // 标题的加粗/字号和引用块的斜体/弱化颜色都收敛在这里统一加到行内元素上。
-        Inline Html(Inline inner)
+        Inline Styled(Inline inner)
         {
             if (headingLevel > 0 && inner is Run r)
             {
@@ -647,16 +647,16 @@ public static class MarkdownRenderer
         switch (span.Kind)
         {
             case SpanKind.Bold:
-                target.Inlines.Add(Html(new Bold(new Run(span.Text))));
+                target.Inlines.Add(Styled(new Bold(new Run(span.Text))));
                 break;
             case SpanKind.Italic:
-                target.Inlines.Add(Html(new Italic(new Run(span.Text))));
+                target.Inlines.Add(Styled(new Italic(new Run(span.Text))));
                 break;
             case SpanKind.Strike:
-                target.Inlines.Add(Html(new Run(span.Text) { TextDecorations = TextDecorations.Strikethrough }));
+                target.Inlines.Add(Styled(new Run(span.Text) { TextDecorations = TextDecorations.Strikethrough }));
                 break;
             case SpanKind.Code:
-                // Code spans do not go through Html, so they are never bold in headings or muted
+                // Code spans do not go through Styled, so they are never bold in headings or muted
                 // in quotes. They only take the heading size.
                 target.Inlines.Add(new Run(span.Text) { FontFamily = new FontFamily("Consolas, Courier New"), FontSize = headingLevel > 0 ? fontSize : 12.5 });
                 break;
@@ -677,10 +677,10 @@ public static class MarkdownRenderer
                 target.Inlines.Add(hyperlink);
                 break;
             case SpanKind.Image:
-                AddImage(target, span, Html);
+                AddImage(target, span, Styled);
                 break;
             default:
-                target.Inlines.Add(Html(new Run(span.Text)));
+                target.Inlines.Add(Styled(new Run(span.Text)));
                 break;
         }
     }

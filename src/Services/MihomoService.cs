@@ -103,7 +103,7 @@ public sealed class MihomoService : IDisposable
 
     public async Task StopAsync()
     {
-        var process = Detach();
+        var process = TakeProcess();
         if (process is null) return;
         try
         {
@@ -177,7 +177,7 @@ public sealed class MihomoService : IDisposable
 
     public void Dispose()
     {
-        var process = Detach();
+        var process = TakeProcess();
         if (process is not null)
         {
             try { if (!process.HasExited) process.Kill(true); }
@@ -187,7 +187,7 @@ public sealed class MihomoService : IDisposable
         _http.Dispose();
     }
 
-    private Process? Detach()
+    private Process? TakeProcess()
     {
         lock (_gate)
         {

@@ -525,10 +525,10 @@ public sealed class SubscriptionStore
             return false;
         }
 
-        string secret;
+        string json;
         try
         {
-            secret = ProtectedFile.ReadProtected(path);
+            json = ProtectedFile.ReadProtected(path);
         }
         catch (IOException)
         {
@@ -540,14 +540,14 @@ public sealed class SubscriptionStore
         }
 
         // Blank content counts as a failed load, so recovery moves on to the backup.
-        if (string.IsNullOrWhiteSpace(secret))
+        if (string.IsNullOrWhiteSpace(json))
         {
             return false;
         }
 
         try
         {
-            using var document = JsonDocument.Parse(secret);
+            using var document = JsonDocument.Parse(json);
             return ApplyDocumentLocked(document.RootElement);
         }
         catch (System.Text.Json.JsonException)

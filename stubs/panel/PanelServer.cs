@@ -12,7 +12,7 @@ namespace PanelStub;
 
 public sealed class PanelServer : IDisposable
 {
-    private static readonly JsonSerializerOptions Output = new() { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
+    private static readonly JsonSerializerOptions ReplyJsonOptions = new() { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
     private readonly HttpListener _listener;
     private readonly PanelData _data = new();
     private readonly TextWriter _output;
@@ -105,7 +105,7 @@ public sealed class PanelServer : IDisposable
             status = 400;
             reply = Error("bad_request", "请求格式不对：" + e.Message);
         }
-        var bytes = Encoding.UTF8.GetBytes(reply?.ToJsonString(Output) ?? "{}");
+        var bytes = Encoding.UTF8.GetBytes(reply?.ToJsonString(ReplyJsonOptions) ?? "{}");
         response.StatusCode = status;
         response.ContentType = "application/json; charset=utf-8";
         response.OutputStream.Write(bytes);
