@@ -46,7 +46,7 @@ public partial class MainWindow : Window
     private string _registerUrl = string.Empty;
     private EmailCodeSettings _emailCode = new();
     private DateTimeOffset _codeSentAt;
-    private int _codeResendSeconds = 60;
+    private int _codeResendSeconds = EmailCodeSettings.DefaultResendSeconds;
     private DispatcherTimer? _codeCountdownTimer;
     private enum AuthPane { Login, CodeLogin, Register }
     private string _contactQq = string.Empty;
@@ -74,7 +74,7 @@ public partial class MainWindow : Window
     private FeatureFlags? _siteFeatures;
     private bool _pendingPopupBlockedByUpdate;
     private bool _shuttingDown;
-    private string _delayTestUrl = "HTTP://www.gstatic.com/generate_204";
+    private string _delayTestUrl = "http://www.gstatic.com/generate_204";
     private int _delayTimeoutMs = 8000;
     private SpeedRank _speedRank = SpeedRank.Empty;
 
@@ -1076,7 +1076,7 @@ public partial class MainWindow : Window
     }
 
     // 通知不阻塞连接：托盘未就绪或插件崩了都不该影响主流程。
-    private void NotifyAsync(string title, string body)
+    private void NotifyInBackground(string title, string body)
     {
         // Run on the thread pool, so a slow or hanging notifier plugin never blocks the UI thread.
         _ = Task.Run(async () =>
@@ -1493,7 +1493,7 @@ public partial class MainWindow : Window
             }
             App.Log("插件更新检查：可更新 " + string.Join("、",
                 updates.Select(u => $"{u.Id} {u.InstalledVersion}→{u.RepoVersion}")));
-            NotifyAsync("插件有更新", string.Join("、", updates.Select(u => u.Name)) + "  可在「插件」里更新");
+            NotifyInBackground("插件有更新", string.Join("、", updates.Select(u => u.Name)) + "  可在「插件」里更新");
         }
         catch (Exception ex)
         {
@@ -1873,10 +1873,6 @@ public partial class MainWindow : Window
             return false;
         }
 
-        var notes = decision.Notes.Length > 0
-            ? decision.Notes
-            : (meta.SecurityNotice?.Length > 0 ? string.Empty : string.Empty);
-
         if (decision.MustUpdate)
         {
             ShowMandatoryUpdateDialog(decision);
@@ -1885,7 +1881,7 @@ public partial class MainWindow : Window
         }
 
         UpdateBarText.Text = $"有新版本 {decision.LatestVersion}（当前 {BuildInfo.Version}）";
-        UpdateBarNote.Text = string.IsNullOrWhiteSpace(notes) ? string.Empty : " · " + FirstLine(notes);
+        UpdateBarNote.Text = string.IsNullOrWhiteSpace(decision.Notes) ? string.Empty : " · " + FirstLine(decision.Notes);
         UpdateBarButton.Visibility = decision.DownloadUrl.Length > 0 ? Visibility.Visible : Visibility.Collapsed;
         UpdateBar.Visibility = Visibility.Visible;
         return false;
@@ -2568,7 +2564,7 @@ public partial class MainWindow : Window
         await _plugins.RunHookAsync(PluginHookEvent.ConnectAfter);
         // Fire-and-forget: latency is display-only and must not hold the busy state.
         _ = RefreshLatencyAsync();
-        NotifyAsync("已连接", "当前节点：" + DescribeNode(_autoSelectedNode));
+        NotifyInBackground("已连接", "当前节点：" + DescribeNode(_autoSelectedNode));
     }
 
     // 内核进程意外退出：界面不能卡在「已连接」，否则代理静默失效，用户还以为一切正常。
@@ -2637,7 +2633,7 @@ public partial class MainWindow : Window
         LatencyDetail.Text = "连接后显示";
         ClearDelayState();
         UpdateConnectVisual();
-        NotifyAsync("已断开", hadSystemProxy ? "系统代理已恢复。" : "网络设置没有改动。");
+        NotifyInBackground("已断开", hadSystemProxy ? "系统代理已恢复。" : "网络设置没有改动。");
     }
 
     private static string BuildPlanHeadline(PlanInfo plan)
@@ -2647,13 +2643,13 @@ public partial class MainWindow : Window
             : plan.Title;
 
         var expires = plan.ExpiresAt is { Length: > 0 }
-            ? FormatDateStatic(plan.ExpiresAt)
+            ? FormatHeadlineDate(plan.ExpiresAt)
             : "长期有效";
 
         return title + " · " + expires + "到期";
     }
 
-    private static string FormatDateStatic(string? value)
+    private static string FormatHeadlineDate(string? value)
     {
         if (string.IsNullOrWhiteSpace(value)) return "—";
         if (!DateTime.TryParse(value, out var parsed)) return value;
@@ -2798,20 +2794,20 @@ public partial class MainWindow : Window
                 _deviceStatus = _account.Device.Status;
             }
             var plans = _account.Plans;
-            var previousPlanID = _selectedPlanId;          // 变更前记下来，下面要用它判断「是不是真的变了」
+            var previousPlanId = _selectedPlanId;          // 变更前记下来，下面要用它判断「是不是真的变了」
             // True when no plan was selected yet or the selected plan vanished from the new list.
             // Only then is a new plan picked.
-            var refreshedBeforeSelecting = previousPlanID.Length == 0 || plans.All(p => p.Id != previousPlanID);
+            var previousPlanGone = previousPlanId.Length == 0 || plans.All(p => p.Id != previousPlanId);
             if (plans.Count == 0)
             {
                 _selectedPlanId = string.Empty;
             }
-            else if (refreshedBeforeSelecting)
+            else if (previousPlanGone)
             {
                 // The first plan that can connect is preferred, then the first plan.
                 _selectedPlanId = (plans.FirstOrDefault(p => p.CanConnect) ?? plans.FirstOrDefault())?.Id ?? string.Empty;
             }
-            if (refreshedBeforeSelecting || plans.Count == 0)
+            if (previousPlanGone || plans.Count == 0)
             {
                 // Node names from the old plan are dropped only while disconnected. A running
                 // kernel keeps its frozen node set.
@@ -2822,7 +2818,7 @@ public partial class MainWindow : Window
                 }
             }
             // 原来选中的套餐不在新列表里，才算「套餐被更换」。
-            if (refreshedBeforeSelecting && previousPlanID.Length > 0 && !silent)
+            if (previousPlanGone && previousPlanId.Length > 0 && !silent)
             {
                 ShowNotice(plans.Count == 0
                     ? "当前账号还没有可用的套餐，请先购买套餐。"
@@ -3148,7 +3144,7 @@ public partial class MainWindow : Window
                 _settings.TrayHintShown = true;
                 _settings.Save();
                 _tray.UpdateTooltip(BuildTrayTooltip());
-                ShowTrayBalloonOnce();
+                LogHiddenToTray();
             }
             return;
         }
@@ -3214,7 +3210,7 @@ public partial class MainWindow : Window
     }
 
     // 隐藏到托盘时只记一条日志，不弹气球提示。
-    private void ShowTrayBalloonOnce() => App.Log("已隐藏到托盘（设置里可改为直接退出）");
+    private void LogHiddenToTray() => App.Log("已隐藏到托盘（设置里可改为直接退出）");
 
     // ------------------------------------------------------------------
     // 忙碌状态与消息
