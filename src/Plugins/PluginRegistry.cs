@@ -84,7 +84,7 @@ public sealed class PluginRegistry
     /// <summary>
     /// 按类型取第一个登记的内置插件
     /// </summary>
-    public IPlugin? BuiltIn<T>() where T : class, IPlugin
+    public T? BuiltIn<T>() where T : class, IPlugin
         => _builtIns.OfType<T>().FirstOrDefault();
 
     public async Task<IReadOnlyList<SpeedTestResult>> TestDelaysAsync(
@@ -134,7 +134,7 @@ public sealed class PluginRegistry
                 }
             }
         }
-        if (BuiltIn<ISpeedTester>() is not ISpeedTester builtIn)
+        if (BuiltIn<ISpeedTester>() is not { } builtIn)
         {
             return Array.Empty<SpeedTestResult>();
         }
@@ -203,7 +203,7 @@ public sealed class PluginRegistry
             }
         }
         // With no plugin answer and no built-in selector, the result is null.
-        return BuiltIn<INodeSelector>() is INodeSelector builtIn
+        return BuiltIn<INodeSelector>() is { } builtIn
             ? await builtIn.SelectAsync(nodes, cancellationToken).ConfigureAwait(false)
             : null;
     }
@@ -420,7 +420,7 @@ public sealed class PluginRegistry
                 }
             }
         }
-        if (BuiltIn<IConfigTransformer>() is not IConfigTransformer builtIn)
+        if (BuiltIn<IConfigTransformer>() is not { } builtIn)
         {
             // With no built-in transformer, the input comes back unchanged. The method always
             // returns a usable YAML string and never throws.
@@ -469,7 +469,7 @@ public sealed class PluginRegistry
                 return;
             }
         }
-        (BuiltIn<BuiltInNotifier>() as BuiltInNotifier)?.Notify(title, body);
+        BuiltIn<BuiltInNotifier>()?.Notify(title, body);
     }
 
     /// <summary>

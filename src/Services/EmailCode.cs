@@ -7,8 +7,8 @@ namespace ClashClient.Services;
 public sealed class EmailCodeSettings
 {
     public bool Enabled { get; init; }
-    public int ResendSeconds { get; init; } = 60;
-    public int CodeLength { get; init; } = 6;
+    public int ResendSeconds { get; init; } = DefaultResendSeconds;
+    public int CodeLength { get; init; } = DefaultCodeLength;
     public string ResetUrl { get; init; } = string.Empty;
     public string LoginUrl { get; init; } = string.Empty;
 

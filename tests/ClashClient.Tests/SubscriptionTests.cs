@@ -96,7 +96,7 @@ public sealed class SubscriptionTests : IDisposable
         AssertPlain(vmess, "port", "443");
         Assert.Equal("b.example", Str(vmess, "servername"));
         Assert.Equal("ws", Str(vmess, "network"));
-        Assert.Equal("c.example", Str((YamlMappingNode)proxies[3], "sni"));
+        Assert.Equal("c.example", Str(proxies[3], "sni"));
         AssertPlain((YamlMappingNode)proxies[3], "skip-cert-verify", "false");
 
         // A panel config with an empty inline proxies list and a chosen group that only uses providers.
@@ -127,7 +127,7 @@ public sealed class SubscriptionTests : IDisposable
         Assert.Equal(4, proxies.Count);
         // 从缓存读回的 bool 仍写成不带引号的 true
         AssertPlain((YamlMappingNode)proxies[1], "udp", "true");
-        Assert.Equal("x'y", Str((YamlMappingNode)proxies[1], "password"));
+        Assert.Equal("x'y", Str(proxies[1], "password"));
         var failed = store.Get(sub.Id);
         Assert.Equal(3, failed.NodeCount);
         Assert.StartsWith("下载失败", failed.LastError);
