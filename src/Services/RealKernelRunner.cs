@@ -31,35 +31,27 @@ public sealed class RealKernelRunner : IKernelRunner
             var kernelPath = FindKernelBinary(AppContext.BaseDirectory, AppContext.BaseDirectory);
             Directory.CreateDirectory(dataDirectory);
 
-            Process started;
+            var started = Process.Start(KernelStartInfo(kernelPath, dataDirectory))
+                ?? throw new InvalidOperationException("内核进程没有起来。");
+            started.OutputDataReceived += static (_, _) => { };
+            started.ErrorDataReceived += static (_, _) => { };
+            started.BeginOutputReadLine();
+            started.BeginErrorReadLine();
+            _process = started;
+
             try
             {
-                started = Process.Start(KernelStartInfo(kernelPath, dataDirectory))
-                    ?? throw new InvalidOperationException("内核进程没有起来。");
-                started.OutputDataReceived += static (_, _) => { };
-                started.ErrorDataReceived += static (_, _) => { };
-                started.BeginOutputReadLine();
-                started.BeginErrorReadLine();
-                _process = started;
-
-                try
-                {
-                    started.StandardInput.Write(configText);
-                    started.StandardInput.Close();
-                }
-                catch (IOException)
-                {
-                    // 进程秒退时写入会报管道破裂，`HasExited` 才是准绳。
-                }
-
-                if (started.HasExited)
-                    throw new InvalidOperationException("内核启动后立刻退出（退出码 " + started.ExitCode + "）。");
-                return started.Id;
+                started.StandardInput.Write(configText);
+                started.StandardInput.Close();
             }
-            catch
+            catch (IOException)
             {
-                throw;
+                // 进程秒退时写入会报管道破裂，`HasExited` 才是准绳。
             }
+
+            if (started.HasExited)
+                throw new InvalidOperationException("内核启动后立刻退出（退出码 " + started.ExitCode + "）。");
+            return started.Id;
         }
     }
 
